@@ -1,0 +1,7 @@
+namespace BribeTor;
+
+/// <summary>Observed connection state of the controller.</summary>
+internal sealed record MetalmasterDeviceReport(
+    bool IsConnected,
+    string Message,
+    string? InstanceId);

@@ -349,7 +349,7 @@ public sealed class DrawingCanvas : Control {
     private static bool FitsResize(double start, double size, double previousSize, double limit) =>
         size >= 0 && (size <= previousSize || FitsWorkspace(start, size, limit));
 
-    public int CountOutsideBed(IReadOnlySet<Guid> layerIds) {
+    public int CountOutsideBed(ISet<Guid> layerIds) {
         ArgumentNullException.ThrowIfNull(layerIds);
         var bed = new RectangleF(0, 0, (float)WorkspaceWidthMm, (float)WorkspaceHeightMm);
         // Compares float bounds with the bed, edges inclusive.

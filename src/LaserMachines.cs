@@ -4,10 +4,6 @@ using System.Windows.Forms;
 
 namespace BribeTor;
 
-internal readonly record struct LaserRasterSpan(double Left, double Right);
-
-internal readonly record struct LaserRasterRow(double Y, IReadOnlyList<LaserRasterSpan> Spans);
-
 internal static class LaserRasterGeometry
 {
     private const int MaximumIntersections = 400_000;

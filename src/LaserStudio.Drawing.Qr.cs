@@ -7,7 +7,17 @@ internal readonly record struct DrawingQrRun(int X, int Y, int Length);
 
 internal sealed record DrawingQrMatrix(
     int Side,
-    IReadOnlyList<DrawingQrRun> Runs);
+    IReadOnlyList<DrawingQrRun> Runs)
+{
+    /// <summary>Dark modules as [row, column].</summary>
+    internal bool[,] ToModules()
+    {
+        bool[,] modules = new bool[Side, Side];
+        foreach (DrawingQrRun run in Runs)
+            for (int x = run.X; x < run.X + run.Length; x++) modules[run.Y, x] = true;
+        return modules;
+    }
+}
 
 internal static class DrawingQrCode
 {

@@ -165,7 +165,7 @@ namespace BribeTor
 			where T : UsbReadResult
 		{
 			// Both zero and -1, the invalid-handle value, mean no interface is open.
-			if (usb == nint.Zero || usb == new nint(-1))
+			if (usb == nint.Zero || usb == (nint)(-1))
 			{ return Finish(result, "Unavailable", "The controller's WinUSB interface is not open."); }
 			if (!GetTimeout(usb, RequestPipe, out uint priorWrite) ||
 				!GetTimeout(usb, ResponsePipe, out uint priorRead))

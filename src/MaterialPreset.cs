@@ -24,6 +24,21 @@ internal sealed record MaterialPreset(
   [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
   public bool SpeedPowerOnly { get; init; }
 
+  /// <summary>
+  /// When the preset was last saved; the catalog stamps it on every save.
+  /// </summary>
+  public DateTimeOffset UpdatedAt { get; init; }
+
+  /// <summary>
+  /// A trimmed name of 1 to 80 characters and settings that the layer card can show.
+  /// </summary>
+  [JsonIgnore]
+  public bool IsValid =>
+    !string.IsNullOrWhiteSpace(Name) && Name.Length <= 80 && Name == Name.Trim() &&
+    Enum.IsDefined(typeof(LayerMode), Mode) &&
+    SpeedMmPerSecond is > 0 and <= 1000 && PowerPercent is >= 0 and <= 100 &&
+    Passes is >= 1 and <= 99 && EngravingDpi is 250 or 500 or 1000 && Fibre is null or { IsValid: true };
+
   public static MaterialPreset FromLayer(
     string name,
     DrawingLayer layer,

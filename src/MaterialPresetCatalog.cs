@@ -52,6 +52,7 @@ internal sealed class MaterialPresetCatalog
     /// <summary>Adds one named setting set, optionally replacing an existing one.</summary>
     public void Save(MaterialPreset preset, bool replace)
     {
+        preset = preset with { UpdatedAt = DateTimeOffset.Now };
         Update(presets =>
         {
             if (!preset.IsValid) throw new InvalidDataException("Enter a name of up to 80 characters and valid layer settings.");

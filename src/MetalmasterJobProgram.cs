@@ -79,7 +79,7 @@ internal sealed class MetalmasterJobProgram
         configure.Add(0x0212, 0, 0, 0xffff, 0xffff, 0);
         configure.Add(0x0213, 0, 0, 1, 0, 0);
 
-        var enableLight = new BlockBuilder(redLight ? MetalmasterJobBlockKind.Preview : MetalmasterJobBlockKind.Fire);
+        var enableLight = new BlockBuilder(redLight ? MetalmasterJobBlockKind.PreviewOutputOn : MetalmasterJobBlockKind.MarkGateOn);
         if (redLight)
         {
             enableLight.Add(0x2f82, 0, 0x100);
@@ -133,7 +133,7 @@ internal sealed class MetalmasterJobProgram
                     ?? throw new InvalidDataException($"Set fibre settings on {layer.Name}.");
                 // Only line modes and 1 to 99 passes are accepted. Fibre power and speed must
                 // equal the layer's own values exactly.
-                if (layer.Mode is not (LayerMode.Line or LayerMode.FillAndLine) || !fibre.IsValid ||
+                if (layer.Mode is not (LayerMode.Cut or LayerMode.Engrave) || !fibre.IsValid ||
                     layer.Passes is < 1 or > 99 || fibre.PowerPercent != layer.PowerPercent ||
                     fibre.SpeedMmPerSecond != layer.SpeedMmPerSecond)
                 {

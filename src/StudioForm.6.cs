@@ -26,7 +26,7 @@ internal sealed partial class StudioForm : Form
         var presets = new List<MaterialPreset>();
         // If the first listing fails the dialog is not shown.
         if (!RunPresetAction(this, () => presets.AddRange(
-                catalog.List(machine.Device.Kind))))
+                catalog.Load())))
             return;
         using var dialog = new Form
         {
@@ -93,7 +93,7 @@ internal sealed partial class StudioForm : Form
         {
             presets.Clear();
             if (!RunPresetAction(dialog, () => presets.AddRange(
-                    catalog.List(machine.Device.Kind))))
+                    catalog.Load())))
                 return;
             // Clearing the data source first makes the list rebind; assigning the same list
             // instance again would not refresh the items.
@@ -121,7 +121,7 @@ internal sealed partial class StudioForm : Form
                     MessageBoxButtons.OKCancel, MessageBoxIcon.Question,
                     MessageBoxDefaultButton.Button2) != DialogResult.OK)
                 return;
-            if (RunPresetAction(dialog, () => catalog.Save(machine.Device.Kind, name, selected)))
+            if (RunPresetAction(dialog, () => catalog.Save(MaterialPreset.FromLayer(name, selected, IsMetalmaster), overwriting)))
                 Reload();
         };
         remove.Click += (_, _) =>
@@ -132,7 +132,7 @@ internal sealed partial class StudioForm : Form
                     MessageBoxIcon.Question,
                     MessageBoxDefaultButton.Button2) != DialogResult.OK)
                 return;
-            if (RunPresetAction(dialog, () => catalog.Delete(machine.Device.Kind, item.Name)))
+            if (RunPresetAction(dialog, () => catalog.Remove(item.Name)))
                 Reload();
         };
         Reload();

@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using BribeTor.Protocol;
 
 namespace BribeTor;
 
@@ -83,7 +82,7 @@ internal sealed partial class StudioForm : Form
     private bool jobRunning;
     private string activeUsbInstance;
     private string runningUsbInstance;
-    private (string Path, StagedTopWisdomJob Job)? stagedJob;
+    private (string DeviceInstanceId, StagedTopWisdomJob Job)? stagedJob;
 
     private const int InspectorContentWidth = 312;
     private readonly FlowLayoutPanel inspectorScroll;
@@ -205,8 +204,9 @@ internal sealed partial class StudioForm : Form
             {
                 panel.Controls.Add(Row(SmallButton(name, async () =>
                 {
-                    await AlignArtworkAsync(action, (ArtworkReferenceMode)reference.SelectedIndex);
+                    string? failure = await AlignArtworkAsync(action, (ArtworkReferenceMode)reference.SelectedIndex);
                     ApplyReference();
+                    if (failure is not null) BatchMessage(status, failure, true);
                 })));
             }
 
@@ -359,11 +359,11 @@ internal sealed partial class StudioForm : Form
 
             try
             {
-                matrix = QrCodeFactory.CreateMatrix(payload);
+                matrix = DrawingQrCode.Create(payload).ToModules();
                 // The matrix is square, so its first dimension gives both sides.
                 BatchMessage(status, $"Uses the quarter-inch {matrix.GetLength(0)}-by-{matrix.GetLength(0)} module QR format.");
             }
-            catch (ArgumentException exception)
+            catch (Exception exception) when (exception is ArgumentException or InvalidDataException)
             {
                 matrix = null;
                 BatchMessage(status, exception.Message, true);
@@ -380,13 +380,11 @@ internal sealed partial class StudioForm : Form
             {
                 // Clamps to the same 0 to 100000 mm range as the size box.
                 double sizeMm = Math.Clamp((double)size.Value, 0, 100000);
-                if (existing == null)
+                // A new code is placed clear of other artwork with the Auto layout margin and gap.
+                if (existing == null ? !canvas.TryAddQrCode(payload, sizeMm, 5, 3, out string? error)
+                    : !canvas.TryEditSelectedQrCode(payload, sizeMm, out error))
                 {
-                    await canvas.CreateQrCodeAsync(payload, sizeMm);
-                }
-                else
-                {
-                    await canvas.UpdateQrCodeAsync(existing, payload, sizeMm);
+                    throw new InvalidOperationException(error);
                 }
 
                 dialog.DialogResult = DialogResult.OK;
@@ -491,6 +489,7 @@ internal sealed partial class StudioForm : Form
         ComboBox choices = Choice("Text import format", "One paragraph", "One object per line");
         ComboBox columns = Choice("CSV text column");
         CheckBox header = new() { Text = "First row contains column names", AutoSize = true, Checked = true };
+        FillColumns();
         if (csv == null)
         {
             content.Controls.Add(Field("Text objects", choices), 0, 1);
@@ -543,6 +542,20 @@ internal sealed partial class StudioForm : Form
         dialog.Controls.Add(content);
         IReadOnlyList<string> textObjects = [];
 
+        void FillColumns()
+        {
+            if (csv == null)
+            {
+                return;
+            }
+
+            // The chosen position is kept when the names change with the header box.
+            int chosen = Math.Max(0, columns.SelectedIndex);
+            columns.Items.Clear();
+            columns.Items.AddRange(csv.ColumnNames(header.Checked).ToArray<object>());
+            columns.SelectedIndex = Math.Min(chosen, columns.Items.Count - 1);
+        }
+
         void Preview()
         {
             bool oneObjectPerLine = choices.SelectedIndex == 1;
@@ -585,32 +598,27 @@ internal sealed partial class StudioForm : Form
 
         choices.SelectedIndexChanged += (_, _) => Preview();
         columns.SelectedIndexChanged += (_, _) => Preview();
-        header.CheckedChanged += (_, _) => Preview();
-        import.Click += async (_, _) =>
+        header.CheckedChanged += (_, _) => { FillColumns(); Preview(); };
+        import.Click += (_, _) =>
         {
             try
             {
                 double capSize = Math.Clamp((double)size.Value, 0.1, 300);
                 // Wrap width 0 means natural width; larger values are capped at the bed width.
                 double wrapWidth = Math.Clamp((double)width.Value, 0, canvas.WorkspaceWidthMm);
-                DrawingItem importedText = await canvas.ImportTextAsync(textObjects, capSize, (ParagraphAlignment)alignment.SelectedIndex, wrapWidth);
-                // Imported text is arranged with the dialog's margin and gap only while the
-                // workspace is locked.
-                if (canvas.WorkspaceLocked)
+                // Placement leaves preview mode first, then arranges the new text with the
+                // dialog's margin and gap.
+                if (canvas.PreviewMode)
                 {
-                    await canvas.ArrangeDocumentAsync((double)margin.Value, (double)gap.Value);
+                    TogglePreview();
                 }
 
-                if (importedText?.IsRendered == true)
+                if (!canvas.TryPlaceImportedText(textObjects, capSize, (ParagraphAlignment)alignment.SelectedIndex, wrapWidth, (double)margin.Value, (double)gap.Value, out string? error))
                 {
-                    lastFontText = importedText.Text;
-                    // Height is clamped to the same 0.1 to 300 mm range as the cap-height box.
-                    lastFontSize = (double)Math.Clamp((decimal)importedText.Height, 0.1m, 300m);
-                    lastFontLetterSpacing = importedText.LetterSpacingEm;
-                    lastFontLineSpacing = importedText.LineSpacingEm;
-                    lastFontAlignment = importedText.Alignment;
-                    lastFontWrapWidth = importedText.BoundingWidthMm;
+                    throw new InvalidOperationException(error ?? "The text could not be placed.");
                 }
+
+                RefreshLayers(canvas.ActiveLayerId);
 
                 // Setting DialogResult on a modal form closes it.
                 dialog.DialogResult = DialogResult.OK;

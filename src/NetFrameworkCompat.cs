@@ -1,0 +1,33 @@
+namespace BribeTor;
+
+/// <summary>
+/// Newer framework members that net48 lacks and the Polyfill package does not cover, so the
+/// files can call them as written.
+/// </summary>
+internal static class NetFrameworkCompat
+{
+    extension(double)
+    {
+        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
+
+    extension(float)
+    {
+        public static bool IsFinite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
+    }
+
+    extension(nint)
+    {
+        public static nint Zero => IntPtr.Zero;
+    }
+}
+
+/// <summary>The application's start-up settings, which newer SDKs generate.</summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}

@@ -1250,7 +1250,7 @@ public sealed class DrawingCanvas : Control {
     private static readonly ResizeHandle[] ResizeHandles = Enum.GetValues<ResizeHandle>();
 
     private RectangleF GetSelectionBox(DrawingSelectionGeometry geometry, PointF origin, float scale) {
-        float displayScale = DeviceDpi / 96f;
+        float displayScale = this.DisplayDpi() / 96f;
         float left = origin.X + (float)(geometry.X * scale), top = origin.Y + (float)(geometry.Y * scale);
         float contentWidth = (float)(geometry.Width * scale), contentHeight = (float)(geometry.Height * scale);
         // Padding by one handle keeps handles off the artwork. The 28 px minimum, scaled with DPI,
@@ -1267,7 +1267,7 @@ public sealed class DrawingCanvas : Control {
         // Only the Select tool shows handles; other tools get just the dashed outline.
         if (tool != DrawingTool.Select) return;
         using Pen pen = new(SelectionColor, 1.5f);
-        float displaySize = ResizeHandleSize * DeviceDpi / 96f;
+        float displaySize = ResizeHandleSize * this.DisplayDpi() / 96f;
         foreach (var handle in ResizeHandles) {
             if (!CanResizeFrom(handle, geometry)) continue;
             var center = GetHandleCenter(box, handle);
@@ -1283,7 +1283,7 @@ public sealed class DrawingCanvas : Control {
         var scale = GetViewScale(viewport);
         var box = GetSelectionBox(geometry, GetOrigin(viewport, scale), scale);
         // A 6 px square hit zone around each handle centre, scaled with DPI.
-        float hitTolerance = 6 * DeviceDpi / 96f;
+        float hitTolerance = 6 * this.DisplayDpi() / 96f;
         foreach (var handle in ResizeHandles) {
             if (!CanResizeFrom(handle, geometry)) continue;
             var center = GetHandleCenter(box, handle);

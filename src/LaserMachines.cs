@@ -265,7 +265,7 @@ internal static class MachineSelectionDialog
             }
         }
         // Converts 96-DPI logical pixels to device pixels: at 144 DPI, 76 becomes 114.
-        int Device(int value) => (int)Math.Round(value * (double)dialog.DeviceDpi / 96);
+        int Device(int value) => (int)Math.Round(value * (double)dialog.DisplayDpi() / 96);
         cards.Controls.Add(co2, 0, 0);
         cards.Controls.Add(fibre, 1, 0);
         content.Controls.Add(cards, 0, 1);
@@ -389,7 +389,7 @@ internal static class MachineSelectionDialog
 
         protected override void OnPaint(PaintEventArgs eventArgs)
         {
-            int Device(int value) => (int)Math.Round(value * (double)DeviceDpi / 96);
+            int Device(int value) => (int)Math.Round(value * (double)this.DisplayDpi() / 96);
             base.OnPaint(eventArgs);
             var graphics = eventArgs.Graphics;
             var bounds = ClientRectangle;

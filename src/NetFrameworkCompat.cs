@@ -20,6 +20,16 @@ internal static class NetFrameworkCompat
     {
         public static nint Zero => IntPtr.Zero;
     }
+
+    /// <summary>
+    /// The control's display DPI. Mono's Windows Forms has no Control.DeviceDpi, so it is read
+    /// from the control's graphics.
+    /// </summary>
+    public static int DisplayDpi(this Control control)
+    {
+        using Graphics graphics = control.CreateGraphics();
+        return (int)Math.Round(graphics.DpiX);
+    }
 }
 
 /// <summary>The application's start-up settings, which newer SDKs generate.</summary>

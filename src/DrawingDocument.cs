@@ -38,7 +38,10 @@ public sealed partial class DrawingDocument
     {
         DrawingDocument? document;
         using (FileStream stream = File.OpenRead(path))
-            document = JsonSerializer.Deserialize<DrawingDocument>(stream, JsonOptions);
+        {
+            try { document = JsonSerializer.Deserialize<DrawingDocument>(stream, JsonOptions); }
+            catch (JsonException exception) { throw new InvalidDataException($"{Path.GetFileName(path)} is not a project file: {exception.Message}", exception); }
+        }
         if (document is null)
             throw new InvalidDataException($"{Path.GetFileName(path)} is not a project file.");
         document.Layers ??= [];

@@ -45,7 +45,7 @@ public class DrawingModelTests
         string text = TempFile(".rendalin"), empty = TempFile(".rendalin");
         File.WriteAllText(text, "plain words");
         File.WriteAllText(empty, "null");
-        Assert.ThrowsAny<JsonException>(() => DrawingDocument.Load(text));
+        Assert.StartsWith(Path.GetFileName(text) + " is not a project file", Assert.Throws<InvalidDataException>(() => DrawingDocument.Load(text)).Message);
         Assert.Throws<InvalidDataException>(() => DrawingDocument.Load(empty));
     }
 

@@ -81,11 +81,9 @@ internal sealed partial class DirectShowCamera : IDisposable
             // list.
             if (monikers == null) return devices;
             Check(CreateBindCtx(0, out bindContext));
-            var monikerArray = new IMoniker[1];
             // Any result other than zero, including a failure, ends the enumeration.
-            while (monikers.Next(1, monikerArray, IntPtr.Zero) == 0)
+            while (monikers.Next(1, out IMoniker moniker, IntPtr.Zero) == 0)
             {
-                IMoniker moniker = monikerArray[0];
                 object? propertyObject = null;
                 bool keepMoniker = false;
                 try

@@ -1,6 +1,5 @@
-// Placeholders so the build compiles while the Metalmaster USB session and the camera's
-// IBaseFilter are written; each is replaced by its real declaration.
-using System.Runtime.InteropServices;
+// Placeholders so the build compiles while the Metalmaster USB session is written; each is
+// replaced by its real declaration.
 
 namespace BribeTor;
 
@@ -10,14 +9,6 @@ internal sealed record MetalmasterControllerStatus(bool QueueReady, bool EngineS
 internal sealed record MetalmasterOutputState(bool Output0High);
 
 internal sealed record MetalmasterBulkReceipt;
-
-internal sealed partial class DirectShowCamera
-{
-    [ComImport, Guid("56a86895-0ad4-11ce-b03a-0020af0ba770"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IBaseFilter
-    {
-    }
-}
 
 internal static class DeviceScan
 {

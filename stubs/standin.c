@@ -37,8 +37,8 @@ static void load(void)
         *equals = 0;
         char *value = equals + 1;
         value[strcspn(value, "\r\n")] = 0;
-        snprintf(keys[entry_count], sizeof keys[0], "%s", line);
-        snprintf(values[entry_count], sizeof values[0], "%s", value);
+        snprintf(keys[entry_count], sizeof keys[0], "%.63s", line);
+        snprintf(values[entry_count], sizeof values[0], "%.191s", value);
         entry_count++;
     }
     fclose(file);

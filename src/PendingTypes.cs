@@ -10,14 +10,6 @@ internal sealed record MetalmasterOutputState(bool Output0High);
 
 internal sealed record MetalmasterBulkReceipt;
 
-internal static class DeviceScan
-{
-    public static ControllerReport Read() => Read(ControllerQuery.Descriptors);
-
-    public static ControllerReport Read(ControllerQuery query) =>
-        throw new InvalidOperationException("The USB device scan is not available yet.");
-}
-
 internal static class MetalmasterUsbDiagnostics
 {
     internal static MetalmasterUsbSession OpenSession(CancellationToken cancellationToken) =>

@@ -1,5 +1,5 @@
 /* Stand-in USB devices for MarkStudio on Linux: the core shared by libcfgmgr32.so,
- * libkernel32.so and libwinusb.so. It keeps Windows' side of the USB devices in usbdevice.h's
+ * libkernel32.so and libwinusb.so, built into libkernel32.so. It keeps Windows' side of the USB devices in usbdevice.h's
  * table: which are plugged in (from the settings), their instance ids and interface paths, the
  * root hub they sit on, open handles and WinUSB sessions. */
 #define _GNU_SOURCE

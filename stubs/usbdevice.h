@@ -1,5 +1,6 @@
 /* Stand-in USB devices for MarkStudio on Linux: the device table that libcfgmgr32.so,
- * libkernel32.so and libwinusb.so share through libusbcore.so (usbcore.c).
+ * libkernel32.so and libwinusb.so share. libkernel32.so holds it with the core (usbcore.c);
+ * the other two link it.
  *
  * The core plays Windows' side: one root hub, the device list with problem codes, interface
  * paths, open handles, pipe policies. Each device plays its own side in its own file: its

@@ -30,6 +30,7 @@ static uint8_t replies[16384];
 static unsigned reply_length;
 static char jobs[MAX_JOBS][MAX_NAME + 1];
 static int job_count = -1;
+static char jobs_setting[1024];
 static uint8_t *upload;
 static unsigned upload_expected, upload_received;
 static double running_until;
@@ -144,9 +145,11 @@ static void load_jobs(void)
         }
         if (count >= 0)
             free(entries);
-    } else if (job_count < 0) {
+    } else if (job_count < 0 || strcmp(jobs_setting, setting("jobs", "")) != 0) {
+        /* A changed tla1.jobs list replaces the memory, uploads included. */
         char list[1024];
-        snprintf(list, sizeof list, "%s", setting("jobs", ""));
+        snprintf(jobs_setting, sizeof jobs_setting, "%s", setting("jobs", ""));
+        snprintf(list, sizeof list, "%s", jobs_setting);
         job_count = 0;
         for (char *name = strtok(list, ","); name && job_count < MAX_JOBS; name = strtok(NULL, ","))
             snprintf(jobs[job_count++], sizeof jobs[0], "%s", name);

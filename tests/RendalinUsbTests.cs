@@ -7,7 +7,6 @@ namespace BribeTor.Tests;
 /// The Rendalin's USB jobs through the program's own classes, on the stand-in TL-A1 of stubs/
 /// (run with LD_LIBRARY_PATH at stubs/). Each test gives the stand-in its own settings file.
 /// </summary>
-[Collection("Stand-in devices")]
 public sealed class RendalinUsbTests : IDisposable
 {
     private const string InstanceId = @"USB\VID_1FC9&PID_201E\TLA1000417";

@@ -131,8 +131,8 @@ internal sealed class MetalmasterJobProgram
                 var layer = layers[index];
                 var fibre = layer.Fibre
                     ?? throw new InvalidDataException($"Set fibre settings on {layer.Name}.");
-                // Only line modes and 1 to 99 passes are accepted. Fibre power and speed must
-                // equal the layer's own values exactly.
+                // Only Cut and Engrave layers and 1 to 99 passes are accepted. Fibre power and speed
+                // must equal the layer's own values exactly.
                 if (layer.Mode is not (LayerMode.Cut or LayerMode.Engrave) || !fibre.IsValid ||
                     layer.Passes is < 1 or > 99 || fibre.PowerPercent != layer.PowerPercent ||
                     fibre.SpeedMmPerSecond != layer.SpeedMmPerSecond)

@@ -58,7 +58,7 @@ static void power_up(void)
     if (powered)
         return;
     powered = 1;
-    snprintf(firmware, sizeof firmware, "%s", standin_get("mm100.firmware", "1.0"));
+    snprintf(firmware, sizeof firmware, "%s", standin_get("mm100.firmware", "2.3.1"));
     authorized = standin_get_long("mm100.authorized", 1) != 0;
     healthy = standin_get_long("mm100.healthy", 1) != 0;
     input0_high = standin_get_long("mm100.door_open", 0) == 0;

@@ -11,10 +11,12 @@
 #include <strings.h>
 
 extern const struct usb_device tla1_device;
+extern const struct usb_device mm100_device;
 
 /* One line per device; see usbdevice.h for how to add one. */
 static const struct usb_device *const usb_devices[] = {
     &tla1_device,
+    &mm100_device,
 };
 
 #define DEVICE_COUNT ((int)(sizeof usb_devices / sizeof usb_devices[0]))

@@ -106,9 +106,13 @@ internal static class MetalmasterUsbDiagnostics
             throw new IOException("No MM100 is connected over WinUSB. Check the USB cable and the controller’s power.");
         if (paths.Length > 1)
             throw new InvalidOperationException("More than one MM100 is connected. Connect only the machine to use.");
+        return Open(paths[0], cancellationToken);
+    }
 
+    private static MetalmasterUsbSession Open(string path, CancellationToken cancellationToken)
+    {
         // Unshared, so no other handle can talk to the controller during the session.
-        var device = CreateFileW(paths[0], GenericReadAndWrite, 0, IntPtr.Zero, OpenExisting, Overlapped, IntPtr.Zero);
+        var device = CreateFileW(path, GenericReadAndWrite, 0, IntPtr.Zero, OpenExisting, Overlapped, IntPtr.Zero);
         if (device.IsInvalid)
             throw Win32Failure("Windows could not open the MM100 WinUSB interface");
         if (!WinUsb_Initialize(device, out var usb))

@@ -277,15 +277,4 @@ void usb_narrow(const uint16_t *wide, char *out, size_t size)
     out[count] = 0;
 }
 
-size_t usb_widen(const char *text, uint16_t *out, size_t size)
-{
-    size_t count = 0;
-    while (text[count] && count + 1 < size) {
-        out[count] = (uint8_t)text[count];
-        count++;
-    }
-    out[count] = 0;
-    return count + 1;
-}
-
 int usb_same_text(const char *a, const char *b) { return strcasecmp(a, b) == 0; }

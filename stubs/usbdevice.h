@@ -93,7 +93,6 @@ unsigned *usb_session_timeout(intptr_t session, uint8_t pipe);
 
 /* Text helpers: Windows strings reach the stand-ins as UTF-16. */
 void usb_narrow(const uint16_t *wide, char *out, size_t size);
-size_t usb_widen(const char *text, uint16_t *out, size_t size); /* chars written, NUL included */
 int usb_same_text(const char *a, const char *b);                 /* ASCII, case ignored */
 
 #endif

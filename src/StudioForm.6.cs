@@ -98,6 +98,8 @@ internal sealed partial class StudioForm : Form
             // Clearing the data source first makes the list rebind; assigning the same list
             // instance again would not refresh the items.
             entries.DataSource = null;
+            // Clearing the data source also clears DisplayMember, so it is set again.
+            entries.DisplayMember = nameof(MaterialPreset.Name);
             entries.DataSource = IsMetalmaster ?
                 presets.Where(preset => preset.SpeedPowerOnly).ToList() : presets;
             RefreshDetail();
@@ -121,7 +123,8 @@ internal sealed partial class StudioForm : Form
                     MessageBoxButtons.OKCancel, MessageBoxIcon.Question,
                     MessageBoxDefaultButton.Button2) != DialogResult.OK)
                 return;
-            if (RunPresetAction(dialog, () => catalog.Save(MaterialPreset.FromLayer(name, selected, IsMetalmaster), overwriting)))
+            // The MM100 list shows only speed-and-power presets, so that is what it saves.
+            if (RunPresetAction(dialog, () => catalog.Save(MaterialPreset.FromLayer(name, selected, IsMetalmaster, IsMetalmaster), overwriting)))
                 Reload();
         };
         remove.Click += (_, _) =>

@@ -399,6 +399,8 @@ internal sealed partial class StudioForm : Form
 
         if (dialog.ShowDialog(this) == DialogResult.OK)
         {
+            // A new code comes on its own layer, which the layer list must show.
+            RefreshLayers(canvas.ActiveLayerId);
             SetTool(DrawingTool.Select);
         }
     }

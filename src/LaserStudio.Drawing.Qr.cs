@@ -9,12 +9,16 @@ internal sealed record DrawingQrMatrix(
     int Side,
     IReadOnlyList<DrawingQrRun> Runs)
 {
-    /// <summary>Dark modules as [row, column].</summary>
+    /// <summary>
+    /// The symbol's dark modules as [row, column], without the four-module quiet zone that the
+    /// encoder's matrix carries on every side.
+    /// </summary>
     internal bool[,] ToModules()
     {
-        bool[,] modules = new bool[Side, Side];
+        const int QuietZone = 4;
+        bool[,] modules = new bool[Side - 2 * QuietZone, Side - 2 * QuietZone];
         foreach (DrawingQrRun run in Runs)
-            for (int x = run.X; x < run.X + run.Length; x++) modules[run.Y, x] = true;
+            for (int x = run.X; x < run.X + run.Length; x++) modules[run.Y - QuietZone, x - QuietZone] = true;
         return modules;
     }
 }

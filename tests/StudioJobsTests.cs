@@ -97,8 +97,10 @@ public class StudioJobsTests
             Assert.False(canvas.TryEditSelectedQrCode("  ", 50, out error));
             Assert.NotNull(error);
             Assert.Throws<InvalidDataException>(() => DrawingQrCode.Create("  "));
+            // The dialog's preview gets the bare 21-module symbol; it draws the quiet zone itself.
             bool[,] modules = DrawingQrCode.Create("changed").ToModules();
-            Assert.Equal(modules.GetLength(0), modules.GetLength(1));
+            Assert.Equal((21, 21), (modules.GetLength(0), modules.GetLength(1)));
+            Assert.True(modules[0, 0] && modules[20, 0] && modules[0, 20]);
         }
     }
 

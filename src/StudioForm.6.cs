@@ -100,8 +100,11 @@ internal sealed partial class StudioForm : Form
             entries.DataSource = null;
             // Clearing the data source also clears DisplayMember, so it is set again.
             entries.DisplayMember = nameof(MaterialPreset.Name);
-            entries.DataSource = IsMetalmaster ?
+            var shown = IsMetalmaster ?
                 presets.Where(preset => preset.SpeedPowerOnly).ToList() : presets;
+            // Mono's ListBox fails to bind an empty list once it has shown items, so an empty
+            // catalog leaves the list unbound.
+            entries.DataSource = shown.Count > 0 ? shown : null;
             RefreshDetail();
         }
         save.Click += (_, _) =>

@@ -21,15 +21,17 @@ internal static class NetFrameworkCompat
         public static nint Zero => IntPtr.Zero;
     }
 
-    /// <summary>
-    /// The control's display DPI. Mono's Windows Forms has no Control.DeviceDpi, so it is read
-    /// from the control's graphics.
-    /// </summary>
-    public static int DisplayDpi(this Control control)
+    private static readonly Lazy<int> ScreenDpi = new(() =>
     {
-        using Graphics graphics = control.CreateGraphics();
+        using Graphics graphics = Graphics.FromHwnd(IntPtr.Zero);
         return (int)Math.Round(graphics.DpiX);
-    }
+    });
+
+    /// <summary>
+    /// The display's DPI for a control. Mono's Windows Forms has no Control.DeviceDpi, so the
+    /// screen's DPI is read once; the canvas asks on every paint and pointer move.
+    /// </summary>
+    public static int DisplayDpi(this Control control) => ScreenDpi.Value;
 }
 
 /// <summary>The application's start-up settings, which newer SDKs generate.</summary>

@@ -59,7 +59,6 @@ internal sealed partial class StudioForm : Form
         {
             var (name, box, apply) = fields[index];
             Label label = name == "H" ? selectionHeightLabel : TextLabel(name, 9, Muted);
-            label.Text = name;
             label.Anchor = AnchorStyles.Left;
             box.Dock = DockStyle.Fill;
             box.TextAlign = HorizontalAlignment.Right;

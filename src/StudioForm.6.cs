@@ -95,16 +95,13 @@ internal sealed partial class StudioForm : Form
             if (!RunPresetAction(dialog, () => presets.AddRange(
                     catalog.Load())))
                 return;
-            // Clearing the data source first makes the list rebind; assigning the same list
-            // instance again would not refresh the items.
+            // Clearing the data source first makes the list rebind; a fresh list is bound each
+            // time, because the old binding would keep its position in the list it held.
             entries.DataSource = null;
             // Clearing the data source also clears DisplayMember, so it is set again.
             entries.DisplayMember = nameof(MaterialPreset.Name);
-            var shown = IsMetalmaster ?
-                presets.Where(preset => preset.SpeedPowerOnly).ToList() : presets;
-            // Mono's ListBox fails to bind an empty list once it has shown items, so an empty
-            // catalog leaves the list unbound.
-            entries.DataSource = shown.Count > 0 ? shown : null;
+            entries.DataSource = (IsMetalmaster ?
+                presets.Where(preset => preset.SpeedPowerOnly) : presets).ToList();
             RefreshDetail();
         }
         save.Click += (_, _) =>

@@ -165,15 +165,45 @@ public class StudioJobsTests
     [Fact]
     public void SavedPresetAppliesItsSpeedAndPowerToAnotherLayer()
     {
-        MaterialPresetCatalog catalog = new(TempFile(".json"));
-        DrawingLayer birch = new() { Name = "Birch", SpeedMmPerSecond = 200, PowerPercent = 40 };
-        catalog.Save(MaterialPreset.FromLayer("Birch 3mm", birch, false, true), false);
-        MaterialPreset saved = Assert.Single(catalog.Load());
+        // The studio's catalog lies under LocalApplicationData, which Mono takes from XDG_DATA_HOME.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempFile(""));
+        MaterialPresetCatalog catalog = MaterialPresetCatalog.ForCurrentUser();
+        foreach (var (name, speed) in new[] { ("Ash", 100d), ("Birch 3mm", 200d), ("Cork", 300d) })
+            catalog.Save(MaterialPreset.FromLayer(name, new DrawingLayer { Name = "Birch", SpeedMmPerSecond = speed, PowerPercent = 40 }, false, true), false);
+        MaterialPreset saved = catalog.Load()[1];
         Assert.True(saved.SpeedPowerOnly);
         Assert.True(saved.UpdatedAt > DateTimeOffset.Now.AddMinutes(-1));
-        DrawingLayer other = new() { Name = "Other", SpeedMmPerSecond = 20, PowerPercent = 90, Passes = 3 };
-        saved.ApplySpeedAndPowerTo(other, false);
-        Assert.Equal((200d, 40d, 3), (other.SpeedMmPerSecond, other.PowerPercent, other.Passes));
+        var (form, canvas) = Studio();
+        using (form)
+        {
+            form.Show();
+            DrawingLayer other = canvas.Document.Layers[0];
+            (other.SpeedMmPerSecond, other.PowerPercent, other.Passes) = (20, 90, 3);
+            // In Manage presets: delete the last row, then the first, then apply the one left.
+            // One timer works the dialog, the other confirms each deletion.
+            List<string> shown = [];
+            Exception? failure = null;
+            bool busy = false;
+            using System.Windows.Forms.Timer manage = new() { Interval = 20, Enabled = true }, confirm = new() { Interval = 20, Enabled = true };
+            confirm.Tick += (_, _) => Application.OpenForms.Cast<Form>().LastOrDefault(open => open.GetType().Name == "MessageBoxForm")?.DialogResult = DialogResult.OK;
+            manage.Tick += (_, _) =>
+            {
+                if (busy || Application.OpenForms.Cast<Form>().LastOrDefault() is not { Text: "Manage presets" } dialog) return;
+                busy = true;
+                List<Control> controls = StartTests.Descendants(dialog).ToList();
+                ListBox entries = controls.OfType<ListBox>().Single();
+                shown.Add(string.Join(", ", entries.Items.Cast<MaterialPreset>().Select(preset => preset.Name)));
+                entries.SelectedIndex = shown.Count == 1 ? entries.Items.Count - 1 : 0;
+                try { controls.OfType<Button>().Single(button => button.Text == (shown.Count < 3 ? "Delete" : "Apply preset")).PerformClick(); }
+                catch (Exception error) { failure = error; dialog.DialogResult = DialogResult.Cancel; }
+                busy = false;
+            };
+            Member(form, "ShowMaterialPresets");
+            Assert.Null(failure);
+            Assert.Equal(["Ash, Birch 3mm, Cork", "Ash, Birch 3mm", "Birch 3mm"], shown);
+            Assert.Equal((200d, 40d, 3), (other.SpeedMmPerSecond, other.PowerPercent, other.Passes));
+            Assert.Equal(["Birch 3mm"], catalog.Load().Select(preset => preset.Name));
+        }
     }
 
     [Fact]

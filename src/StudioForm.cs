@@ -26,7 +26,7 @@ internal sealed partial class StudioForm : Form
     private readonly CheckBox hatchSeparateObjects = new() { Text = "Fill objects separately", AutoSize = true };
     private readonly CheckBox showTravelMoves = new() { Text = "Show travel moves", AutoSize = true, Visible = false };
     private readonly ComboBox hatchDirection = new() { DropDownStyle = ComboBoxStyle.DropDownList };
-    private readonly ComboBox hatchOutline = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly ComboBox hatchOutline = new() { DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true };
     private readonly Button hatchSettings = ButtonFor("Hatch settings  ▸");
     private readonly FlowLayoutPanel hatchOptions = VerticalStack();
     private bool hatchSettingsExpanded;

@@ -183,20 +183,17 @@ public class StudioJobsTests
             // One timer works the dialog, the other confirms each deletion.
             List<string> shown = [];
             Exception? failure = null;
-            bool busy = false;
             using System.Windows.Forms.Timer manage = new() { Interval = 20, Enabled = true }, confirm = new() { Interval = 20, Enabled = true };
             confirm.Tick += (_, _) => Application.OpenForms.Cast<Form>().LastOrDefault(open => open.GetType().Name == "MessageBoxForm")?.DialogResult = DialogResult.OK;
             manage.Tick += (_, _) =>
             {
-                if (busy || Application.OpenForms.Cast<Form>().LastOrDefault() is not { Text: "Manage presets" } dialog) return;
-                busy = true;
+                if (Application.OpenForms.Cast<Form>().LastOrDefault() is not { Text: "Manage presets" } dialog) return;
                 List<Control> controls = StartTests.Descendants(dialog).ToList();
                 ListBox entries = controls.OfType<ListBox>().Single();
                 shown.Add(string.Join(", ", entries.Items.Cast<MaterialPreset>().Select(preset => preset.Name)));
                 entries.SelectedIndex = shown.Count == 1 ? entries.Items.Count - 1 : 0;
                 try { controls.OfType<Button>().Single(button => button.Text == (shown.Count < 3 ? "Delete" : "Apply preset")).PerformClick(); }
                 catch (Exception error) { failure = error; dialog.DialogResult = DialogResult.Cancel; }
-                busy = false;
             };
             Member(form, "ShowMaterialPresets");
             Assert.Null(failure);

@@ -314,8 +314,10 @@ internal sealed record LaserJobPlan(
         Strokes = [.. layer.Strokes.Select(MirrorStroke)],
         RasterRows = layer.RasterRows?.Select(MirrorRow).ToArray()
     };
-    private LaserStroke MirrorStroke(LaserStroke stroke) => new(
-        [.. stroke.Points.Select(point => new DrawingPoint(MirrorX(point.X), point.Y))]);
+    private LaserStroke MirrorStroke(LaserStroke stroke) => stroke with
+    {
+        Points = [.. stroke.Points.Select(point => new DrawingPoint(MirrorX(point.X), point.Y))]
+    };
     /// <summary>
     /// Mirroring turns each span's right edge into its left edge, and the span list is reversed so
     /// spans stay in ascending X order. Example: with a 500 mm workspace, spans 10–40 and 60–90

@@ -51,6 +51,22 @@ public sealed class RendalinUsbTests : IDisposable
     private static T Member<T>(object record, string name) => (T)record.GetType().GetProperty(name)!.GetValue(record)!;
 
     [Fact]
+    public void ControllerCoordinatesMirrorXAndKeepWhereEachObjectEnds()
+    {
+        var plan = new LaserJobPlan(new LaserJobBounds(20, 10, 120, 30), [
+            new LaserJobLayer("Cut", LayerMode.Cut, 100, 50, 1, [
+                new LaserStroke([new(20, 10), new(120, 10)]) { EndsObject = false },
+                new LaserStroke([new(20, 30), new(120, 30)])])
+        ]);
+
+        var converted = plan.ToControllerCoordinates();
+
+        Assert.Equal((380d, 480d), (converted.Bounds.Left, converted.Bounds.Right));
+        Assert.Equal([480d, 380d], converted.Layers[0].Strokes[0].Points.Select(point => point.X));
+        Assert.Equal([false, true], converted.Layers[0].Strokes.Select(stroke => stroke.EndsObject));
+    }
+
+    [Fact]
     public void ReadJobsCommandListsAnUploadedJob()
     {
         var staged = Upload();

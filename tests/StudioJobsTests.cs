@@ -64,18 +64,36 @@ public class StudioJobsTests
         var (form, canvas) = Studio();
         using (form)
         {
-            DrawingTextImport.CsvTable table = DrawingTextImport.ReadCsv(path);
-            IReadOnlyList<string> names = DrawingTextImport.ParseCsv(table, "Name", true, false);
-            Assert.True(canvas.TryPlaceImportedText(names, 10, ParagraphAlignment.Left, 0, 5, 3, out string? error), error);
+            form.Show();
+            // In Import text: the column list names the CSV's columns; the empty one leaves Import
+            // disabled, the named one is imported.
+            List<string> columnNames = [];
+            bool emptyColumnImports = true;
+            using System.Windows.Forms.Timer work = new() { Interval = 20, Enabled = true };
+            work.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.Cast<Form>().LastOrDefault() is not { Text: "Import text" } dialog) return;
+                work.Enabled = false;
+                List<Control> controls = StartTests.Descendants(dialog).ToList();
+                ComboBox columns = controls.OfType<ComboBox>().Single(box => box.AccessibleName == "CSV text column");
+                Button import = controls.OfType<Button>().Single(button => button.Text == "Import text");
+                columnNames.AddRange(columns.Items.Cast<string>());
+                columns.SelectedItem = "Empty";
+                emptyColumnImports = import.Enabled;
+                columns.SelectedItem = "Name";
+                if (import.Enabled) import.PerformClick();
+                else dialog.DialogResult = DialogResult.Cancel;
+            };
+            Member(form, "ShowTextImport", path);
+            Assert.Equal(["Name", "Empty"], columnNames);
+            Assert.False(emptyColumnImports);
             DrawingLayer layer = canvas.Document.Layers.Last();
             Assert.Equal(("Imported text", LayerMode.Engrave), (layer.Name, layer.Mode));
             DrawingItem[] placed = canvas.Document.Items.Where(item => item.LayerId == layer.Id).ToArray();
             Assert.Equal(["Smith, Jo", "Lee"], placed.Select(item => item.Text).ToArray());
             Assert.Equal(placed, canvas.Selection);
             Assert.NotEqual((placed[0].X, placed[0].Y), (placed[1].X, placed[1].Y));
-            // A column with no text gives nothing to place.
-            Assert.Empty(DrawingTextImport.ParseCsv(table, "Empty", true, false));
-            Assert.False(canvas.TryPlaceImportedText([], 10, ParagraphAlignment.Left, 0, 5, 3, out error));
+            Assert.False(canvas.TryPlaceImportedText([], 10, ParagraphAlignment.Left, 0, 5, 3, out string? error));
             Assert.Equal(2, canvas.Document.Layers.Count);
         }
     }

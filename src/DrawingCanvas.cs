@@ -406,7 +406,7 @@ public sealed class DrawingCanvas : Control {
                 DrawItem(graphics, draft, LayerColor(draftLayer), scale, false, false, false);
         }
         if (!previewMode && gesture == Gesture.Marquee && !marquee.IsEmpty) {
-            using SolidBrush fill = new(Color.FromArgb(WorkspacePadding, SelectionColor));
+            using SolidBrush fill = new(Color.FromArgb(24, SelectionColor));
             using Pen pen = new(SelectionColor, 1 / scale) { DashStyle = DashStyle.Dash };
             graphics.FillRectangle(fill, marquee); graphics.DrawRectangle(pen, marquee.X, marquee.Y, marquee.Width, marquee.Height);
         }
@@ -437,7 +437,7 @@ public sealed class DrawingCanvas : Control {
             DrawingPoint? previous = null;
             foreach (var layer in plan.Layers) {
                 foreach (var stroke in layer.Strokes) {
-                    if (previous is { } cut && cut != stroke.Points[0]) DrawSegment(travel, cut, stroke.Points[0]);
+                    if (previous is { } lastPoint && lastPoint != stroke.Points[0]) DrawSegment(travel, lastPoint, stroke.Points[0]);
                     previous = stroke.Points[^1];
                 }
             }
@@ -462,15 +462,15 @@ public sealed class DrawingCanvas : Control {
                     DrawSegment(stroke.IsHatch ? hatch : cut, from, to);
                     if (showTravel) {
                         // Mark-direction chevrons are drawn only on segments long enough to read on screen.
-                        double x = to.X - from.X, y = to.Y - from.Y, mm = Math.Sqrt(x * x + y * y);
-                        if (mm * scale >= 24) {
+                        double dx = to.X - from.X, dy = to.Y - from.Y, length = Math.Sqrt(dx * dx + dy * dy);
+                        if (length * scale >= 24) {
                             // ux and uy are the unit direction divided by scale. This makes the
                             // chevron's 5 px length and 2.5 px half-width screen pixels at any
                             // zoom. The tip sits 58% along the segment.
                             double
-                                ux = x / mm / scale,
-                                uy = y / mm / scale;
-                            DrawingPoint apex = new(from.X + x * .58, from.Y + y * .58), tail = new(apex.X - 5 * ux, apex.Y - 5 * uy);
+                                ux = dx / length / scale,
+                                uy = dy / length / scale;
+                            DrawingPoint apex = new(from.X + dx * .58, from.Y + dy * .58), tail = new(apex.X - 5 * ux, apex.Y - 5 * uy);
                             DrawSegment(cut, new(tail.X - 2.5 * uy, tail.Y + 2.5 * ux), apex);
                             DrawSegment(cut, new(tail.X + 2.5 * uy, tail.Y - 2.5 * ux), apex);
                         }
@@ -750,7 +750,7 @@ public sealed class DrawingCanvas : Control {
     /// whole bed fits. Example: a 1048 × 648 px viewport and a 500 × 300 mm bed give min(1000/500,
     /// 600/300) = 2 px per mm. Max(1, …) keeps the scale positive in a tiny control.
     /// </summary>
-    private float GetViewScale(Rectangle viewport) => (float)(Math.Min(Math.Max(1, viewport.Width - 48) / WorkspaceWidthMm, Math.Max(1, viewport.Height - 48) / WorkspaceHeightMm) * zoom);
+    private float GetViewScale(Rectangle viewport) => (float)(Math.Min(Math.Max(1, viewport.Width - 2 * WorkspacePadding) / WorkspaceWidthMm, Math.Max(1, viewport.Height - 2 * WorkspacePadding) / WorkspaceHeightMm) * zoom);
     /// <summary>
     /// Centres the bed in the viewport, then adds the pan offset in pixels.
     /// </summary>
@@ -1183,15 +1183,15 @@ public sealed class DrawingCanvas : Control {
 
     private static int FindNode(DrawingItem item, PointF position, float scale) {
         double tolerance = NodeHitRadius / scale, best = tolerance * tolerance;
-        int selected = -1;
+        int nearest = -1;
         for (int index = 0, count = NodeCount(item); index < count; index++) {
             var node = NodeAt(item, index);
             double dx = node.X - position.X, dy = node.Y - position.Y, distance = dx * dx + dy * dy;
             // Strict less-than, so among equally close nodes the first wins. With nothing inside
             // the radius the result is −1.
-            if (distance < best) { selected = index; best = distance; }
+            if (distance < best) { nearest = index; best = distance; }
         }
-        return selected;
+        return nearest;
     }
 
     private static int NodeCount(DrawingItem item) => item.Kind switch {
@@ -1255,9 +1255,9 @@ public sealed class DrawingCanvas : Control {
         float contentWidth = (float)(geometry.Width * scale), contentHeight = (float)(geometry.Height * scale);
         // Padding by one handle keeps handles off the artwork. The 28 px minimum, scaled with DPI,
         // keeps them apart on tiny selections; at 144 DPI the box is at least 42 px square.
-        float handleWidth = Math.Max(contentWidth + ResizeHandleSize * displayScale, MinimumHandleSpan * displayScale);
-        float handleHeight = Math.Max(contentHeight + ResizeHandleSize * displayScale, MinimumHandleSpan * displayScale);
-        return new(left + (contentWidth - handleWidth) / 2f, top + (contentHeight - handleHeight) / 2f, handleWidth, handleHeight);
+        float boxWidth = Math.Max(contentWidth + ResizeHandleSize * displayScale, MinimumHandleSpan * displayScale);
+        float boxHeight = Math.Max(contentHeight + ResizeHandleSize * displayScale, MinimumHandleSpan * displayScale);
+        return new(left + (contentWidth - boxWidth) / 2f, top + (contentHeight - boxHeight) / 2f, boxWidth, boxHeight);
     }
 
     private void DrawSelectionBox(Graphics graphics, PointF origin, float scale) {

@@ -248,7 +248,7 @@ internal static class MachineSelectionDialog
         };
         // Shrinks the dialog to fit the working area. If the client height is then under 340
         // logical pixels, it compacts the header, the padding and the button row.
-        void Units(IWin32Window owner, object? _, EventArgs __)
+        void FitToWorkingArea(IWin32Window owner, object? _, EventArgs __)
         {
             var screen = (owner is null
                 ? Screen.FromControl(dialog)
@@ -293,9 +293,9 @@ internal static class MachineSelectionDialog
         dialog.AcceptButton = active;
         dialog.ActiveControl = active;
         dialog.Shown += (_, _) => active.Focus();
-        // owner may still be null here; Units checks for that and falls back to the dialog's own
+        // owner may still be null here; FitToWorkingArea checks for that and falls back to the dialog's own
         // screen.
-        dialog.Load += (_, _) => Units(owner!, null, EventArgs.Empty);
+        dialog.Load += (_, _) => FitToWorkingArea(owner!, null, EventArgs.Empty);
         dialog.KeyDown += (_, args) =>
         {
             // KeyPreview lets the form see arrow keys first. Left always focuses the CO₂ card and
@@ -422,13 +422,13 @@ internal static class MachineSelectionDialog
             var scale = Math.Min(
                 (float)logoBounds.Width / logo.Width,
                 (float)logoBounds.Height / logo.Height);
-            var logoSize = new RectangleF(
+            var logoDestination = new RectangleF(
                 logoBounds.X,
                 logoBounds.Y + (logoBounds.Height - logo.Height * scale) / 2,
                 logo.Width * scale,
                 logo.Height * scale);
             graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-            graphics.DrawImage(logo, logoSize);
+            graphics.DrawImage(logo, logoDestination);
             // The extra 16 logical pixels leave a gap of 7 before the arrow.
             var textWidth = Math.Max(1, bounds.Width - 2 * sideInset - Device(16));
             TextRenderer.DrawText(

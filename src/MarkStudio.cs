@@ -1,3 +1,8 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
+
 namespace BribeTor
 {
 	/// <summary>Reads the small subset of TopWisdom information that can be retrieved safely.</summary>
@@ -48,18 +53,18 @@ namespace BribeTor
 		private const ushort XAxisFlagsRegister = 32;
 		private const ushort YAxisFlagsRegister = 48;
 		// Leading byte of the controller's run-state reply.
-		private const byte ReadControllerStatus = 206;
+		private const byte RunStateReplyHeader = 206;
 
-		[global::System.Runtime.InteropServices.DllImport("winusb.dll", SetLastError = true)]
+		[DllImport("winusb.dll", SetLastError = true)]
 		private static extern bool WinUsb_GetPipePolicy(nint usb, byte pipe, uint policy, ref uint length, out uint value);
-		[global::System.Runtime.InteropServices.DllImport("winusb.dll", SetLastError = true)]
+		[DllImport("winusb.dll", SetLastError = true)]
 		private static extern bool WinUsb_SetPipePolicy(nint usb, byte pipe, uint policy, uint length, ref uint value);
-		[global::System.Runtime.InteropServices.DllImport("winusb.dll", SetLastError = true)]
+		[DllImport("winusb.dll", SetLastError = true)]
 		private static extern bool WinUsb_WritePipe(nint usb, byte pipe, byte[] buffer, uint length, out uint transferred, nint overlapped);
-		[global::System.Runtime.InteropServices.DllImport("winusb.dll", SetLastError = true)]
-		private static extern bool WinUsb_ReadPipe(nint usb, byte pipe, [global::System.Runtime.InteropServices.Out] byte[] buffer, uint length, out uint transferred, nint overlapped);
-		[global::System.Runtime.InteropServices.DllImport("kernel32.dll", ExactSpelling = true, CharSet = global::System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
-		private static extern int MultiByteToWideChar(uint codePage, uint flags, byte[] input, int inputLength, [global::System.Runtime.InteropServices.Out] char[] output, int outputLength);
+		[DllImport("winusb.dll", SetLastError = true)]
+		private static extern bool WinUsb_ReadPipe(nint usb, byte pipe, [Out] byte[] buffer, uint length, out uint transferred, nint overlapped);
+		[DllImport("kernel32.dll", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
+		private static extern int MultiByteToWideChar(uint codePage, uint flags, byte[] input, int inputLength, [Out] char[] output, int outputLength);
 
 		// Reads and decodes the current material thickness and focus settings.
 		public static TopWisdomFocusConfigResult ReadFocusConfig(nint usb)
@@ -68,7 +73,7 @@ namespace BribeTor
 			return WithPipeTimeouts(usb, result, () =>
 			{
 				if (!SendRequest(usb, BuildFocusConfigRequest(), result)) { return result; }
-				global::System.Diagnostics.Stopwatch timer = global::System.Diagnostics.Stopwatch.StartNew();
+				Stopwatch timer = Stopwatch.StartNew();
 				byte[] packet = new byte[64];
 				byte[] response = new byte[MaximumResponseBytes];
 				// Stop before the next packet could overflow the response buffer.
@@ -81,7 +86,7 @@ namespace BribeTor
 					// ReadPacket has already added this packet to ResponseByteCount, so
 					// subtracting read gives the offset where the packet starts. For example,
 					// after 64 bytes and then 20 more, the count is 84 and the copy lands at 64.
-					global::System.Buffer.BlockCopy(packet, 0, response, result.ResponseByteCount - read, read);
+					Buffer.BlockCopy(packet, 0, response, result.ResponseByteCount - read, read);
 					ParseFocusConfig(response, result.ResponseByteCount, result);
 					if (result.Success && result.MaterialThicknessMillimeters.HasValue &&
 						result.ZAxisFlags.HasValue && result.UAxisFlags.HasValue)
@@ -102,12 +107,12 @@ namespace BribeTor
 			{
 				ushort address = registers[i];
 				int offset = i * 4;
-				request[offset] = 183; request[offset + 1] = 99;
+				request[offset] = 183; request[offset + 1] = RequestMask;
 				// Each address is split into two 7-bit halves, each XORed with 99. For example,
 				// 767 gives 5 and 127, which are sent as 102 and 28. Addresses must stay below
 				// 16384 to fit.
-				request[offset + 2] = (byte)((address >> 7) ^ 99);
-				request[offset + 3] = (byte)((address & 127) ^ 99);
+				request[offset + 2] = (byte)((address >> 7) ^ RequestMask);
+				request[offset + 3] = (byte)((address & 127) ^ RequestMask);
 			}
 			return request;
 		}
@@ -161,7 +166,7 @@ namespace BribeTor
 			return WithPipeTimeouts(usb, result, () => ReadJobList(usb, result));
 		}
 
-		private static T WithPipeTimeouts<T>(nint usb, T result, global::System.Func<T> exchange)
+		private static T WithPipeTimeouts<T>(nint usb, T result, Func<T> exchange)
 			where T : UsbReadResult
 		{
 			// Both zero and -1, the invalid-handle value, mean no interface is open.
@@ -206,12 +211,11 @@ namespace BribeTor
 		{
 			// Each register request is 0xB7, the mask 99, and the address's high and low
 			// seven bits masked with 99.
-			ushort[] registers = { 0x0201, 0x0211, 0x0202, 0x0203, 0x0223, 0x0233, FirmwareRegister };
 			// The extra byte holds the trailing request byte.
-			byte[] request = new byte[registers.Length * 4 + 1];
-			for (int i = 0; i < registers.Length; i++)
+			byte[] request = new byte[RequestedRegisters.Length * 4 + 1];
+			for (int i = 0; i < RequestedRegisters.Length; i++)
 			{
-				ushort address = registers[i];
+				ushort address = RequestedRegisters[i];
 				int offset = i * 4;
 				request[offset] = 0xb7;
 				request[offset + 1] = RequestMask;
@@ -228,7 +232,7 @@ namespace BribeTor
 		{
 			byte[] packet = new byte[64];
 			byte[] response = new byte[MaximumResponseBytes];
-			global::System.Diagnostics.Stopwatch timer = global::System.Diagnostics.Stopwatch.StartNew();
+			Stopwatch timer = Stopwatch.StartNew();
 
 			// This stops before the next 64-byte packet could overflow the response buffer.
 			while (timer.ElapsedMilliseconds < ResponseDeadlineMs &&
@@ -237,7 +241,7 @@ namespace BribeTor
 				int read = ReadPacket(usb, packet, result);
 				if (read < 0) { return result; }
 				if (read == 0) { continue; }
-				global::System.Buffer.BlockCopy(packet, 0, response, result.ResponseByteCount - read, read);
+				Buffer.BlockCopy(packet, 0, response, result.ResponseByteCount - read, read);
 				ParseResponse(response, result.ResponseByteCount, result);
 				// Success depends only on the firmware string, so numeric values that arrive after
 				// it are not waited for.
@@ -250,7 +254,7 @@ namespace BribeTor
 
 		private static StoredJobsResult ReadJobList(nint usb, StoredJobsResult result)
 		{
-			global::System.Diagnostics.Stopwatch timer = global::System.Diagnostics.Stopwatch.StartNew();
+			Stopwatch timer = Stopwatch.StartNew();
 			byte[] packet = new byte[64];
 			byte[] response = new byte[MaximumResponseBytes];
 
@@ -266,7 +270,7 @@ namespace BribeTor
 				int length = 0;
 				// Each record gets its own 2500 ms, but never past the whole-list deadline. For
 				// example, at 7000 ms elapsed the limit is min(9500, 8000) = 8000.
-				long deadline = global::System.Math.Min(timer.ElapsedMilliseconds + ResponseDeadlineMs, JobListDeadlineMs);
+				long deadline = Math.Min(timer.ElapsedMilliseconds + ResponseDeadlineMs, JobListDeadlineMs);
 				while (timer.ElapsedMilliseconds < deadline && length <= response.Length - packet.Length)
 				{
 					int read = ReadPacket(usb, packet, result);
@@ -275,7 +279,7 @@ namespace BribeTor
 					// This uses a local length instead of ResponseByteCount because the buffer is
 					// reused from offset zero for each record, while ResponseByteCount keeps
 					// growing across all records.
-					global::System.Buffer.BlockCopy(packet, 0, response, length, read);
+					Buffer.BlockCopy(packet, 0, response, length, read);
 					length += read;
 					try
 					{
@@ -283,7 +287,7 @@ namespace BribeTor
 						// record.
 						if (TryParseJobName(response, length, out storedName)) { break; }
 					}
-					catch (global::System.FormatException ex)
+					catch (FormatException ex)
 					{ return Finish(result, "UnrecognizedResponse", ex.Message); }
 				}
 				if (storedName == null)
@@ -312,8 +316,7 @@ namespace BribeTor
 
 		private static StoredJobsResult JobListTimeout(StoredJobsResult result, int index)
 		{
-			string status = result.Jobs.Count == 0 ? "Timeout" : "PartialResponse";
-			return Finish(result, status,
+			return Finish(result, result.Jobs.Count == 0 ? "Timeout" : "PartialResponse",
 				"The controller did not answer the stored-job list request for index " + index + " before the USB timeout.");
 		}
 
@@ -322,7 +325,7 @@ namespace BribeTor
 			if (WinUsb_ReadPipe(usb, ResponsePipe, packet, (uint)packet.Length,
 				out uint transferred, nint.Zero))
 			{ result.ResponseByteCount += (int)transferred; return (int)transferred; }
-			int error = global::System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+			int error = Marshal.GetLastWin32Error();
 			// Both codes mean the 250 ms read timeout expired. Returning 0 lets the caller retry
 			// until its own deadline.
 			if (error == ErrorSemTimeout || error == ErrorTimeout) { return 0; }
@@ -339,14 +342,14 @@ namespace BribeTor
 				if (response[i] != 0xe1 || response[i + 1] != 1)
 				{ continue; }
 				int start = i + 4;
-				int terminator = global::System.Array.IndexOf(response, (byte)0, start, length - start);
+				int terminator = Array.IndexOf(response, (byte)0, start, length - start);
 				// A slow USB frame may split a maximum-length name. Wait for its terminator
 				// or the protocol's 128-byte name bound without waiting for an unrelated
 				// 0xE1 byte elsewhere in the already-accumulated response.
 				if (terminator < 0 && length - start <= MaximumJobNameBytes) { break; }
 				// A NUL more than 128 bytes past the name start also counts as overlong.
 				if (terminator < 0 || terminator - start > MaximumJobNameBytes)
-				{ throw new global::System.FormatException("The controller returned an overlong stored-job name."); }
+				{ throw new FormatException("The controller returned an overlong stored-job name."); }
 				name = DecodeJobName(response, start, terminator - start);
 				return true;
 			}
@@ -358,23 +361,23 @@ namespace BribeTor
 		{
 			if (length == 0) { return string.Empty; }
 			byte[] nameBytes = new byte[length];
-			global::System.Buffer.BlockCopy(response, offset, nameBytes, 0, length);
+			Buffer.BlockCopy(response, offset, nameBytes, 0, length);
 			char[] characters = new char[length];
 			// MB_ERR_INVALID_CHARS makes the call return 0 on an invalid sequence instead of
 			// substituting a default character.
 			int converted = MultiByteToWideChar(0 /* CP_ACP */, 0x00000008 /* MB_ERR_INVALID_CHARS */,
 				nameBytes, length, characters, characters.Length);
-			if (converted <= 0) { throw new global::System.FormatException("The controller returned an invalid stored-job name encoding."); }
+			if (converted <= 0) { throw new FormatException("The controller returned an invalid stored-job name encoding."); }
 			string value = new string(characters, 0, converted);
 			foreach (char character in value)
 			{
 				// Control characters, slashes, backslashes and colons are rejected. So are "." and
 				// ".." and blank names below.
 				if (char.IsControl(character) || character == '\\' || character == '/' || character == ':')
-				{ throw new global::System.FormatException("The controller returned an invalid stored-job name."); }
+				{ throw new FormatException("The controller returned an invalid stored-job name."); }
 			}
 			if (value == "." || value == ".." || string.IsNullOrWhiteSpace(value))
-			{ throw new global::System.FormatException("The controller returned an invalid stored-job name."); }
+			{ throw new FormatException("The controller returned an invalid stored-job name."); }
 			return value;
 		}
 
@@ -383,7 +386,7 @@ namespace BribeTor
 			// A dotless name ending in OUT gets a dot before the suffix, so "LOGOOUT" becomes
 			// "LOGO.OUT". Names of three or fewer characters are left as they are.
 			if (name.Length > 3 && name.IndexOf('.') < 0 &&
-				name.EndsWith("OUT", global::System.StringComparison.OrdinalIgnoreCase))
+				name.EndsWith("OUT", StringComparison.OrdinalIgnoreCase))
 			{ return name.Insert(name.Length - 3, "."); }
 			return name;
 		}
@@ -402,13 +405,13 @@ namespace BribeTor
 					int end = offset;
 					// At most 96 printable characters, followed by their NUL, must lie within this
 					// bound.
-					int terminator = global::System.Math.Min(length, offset + MaximumFirmwareCharacters + 1);
+					int terminator = Math.Min(length, offset + MaximumFirmwareCharacters + 1);
 					while (end < terminator && response[end] >= 32 && response[end] <= 126) { end++; }
 					// At least one character is required. If the NUL has not arrived yet, nothing
 					// is stored and the next packet triggers a reparse from the start.
 					if (end > offset && end < terminator && response[end] == 0)
 					{
-						result.Firmware = global::System.Text.Encoding.ASCII.GetString(response, offset, end - offset);
+						result.Firmware = Encoding.ASCII.GetString(response, offset, end - offset);
 						// The loop's i++ then moves past the NUL.
 						i = end;
 					}
@@ -416,7 +419,7 @@ namespace BribeTor
 				}
 				// A numeric record needs five value bytes. Addresses that were not requested are
 				// ignored.
-				if (offset + 5 > length || global::System.Array.IndexOf(RequestedRegisters, address) < 0) { continue; }
+				if (offset + 5 > length || Array.IndexOf(RequestedRegisters, address) < 0) { continue; }
 				uint value = 0;
 				bool valid = true;
 				for (int j = 0; j < 5; j++)
@@ -454,12 +457,12 @@ namespace BribeTor
 
 		private static T UsbError<T>(T result, string operation) where T : UsbReadResult
 		{
-			return UsbError(result, operation, global::System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+			return UsbError(result, operation, Marshal.GetLastWin32Error());
 		}
 
 		private static T UsbError<T>(T result, string operation, int error) where T : UsbReadResult
 		{
-			return Finish(result, "UsbError", operation + ". " + new global::System.ComponentModel.Win32Exception(error).Message);
+			return Finish(result, "UsbError", operation + ". " + new Win32Exception(error).Message);
 		}
 
 		/// <summary>
@@ -495,17 +498,16 @@ namespace BribeTor
 		private static TravelLimitsResult ReadTravelResponse(nint usb, TravelLimitsResult result)
 		{
 			byte[] packet = new byte[64];
-			byte[] response = new byte[2048];
+			byte[] response = new byte[MaximumResponseBytes];
 			int responseLength = 0;
-			global::System.Diagnostics.Stopwatch timer = global::System.Diagnostics.Stopwatch.StartNew();
-			// 2048 and 2500 match MaximumResponseBytes and ResponseDeadlineMs. The length is
-			// tracked locally.
-			while (timer.ElapsedMilliseconds < 2500 && responseLength <= response.Length - packet.Length)
+			Stopwatch timer = Stopwatch.StartNew();
+			// The length is tracked locally.
+			while (timer.ElapsedMilliseconds < ResponseDeadlineMs && responseLength <= response.Length - packet.Length)
 			{
 				int read = ReadPacket(usb, packet, result);
 				if (read < 0) { return result; }
 				if (read == 0) { continue; }
-				global::System.Buffer.BlockCopy(packet, 0, response, responseLength, read);
+				Buffer.BlockCopy(packet, 0, response, responseLength, read);
 				responseLength += read;
 				ParseTravelResponse(response, responseLength, result);
 				if (result.XMillimeters.HasValue && result.YMillimeters.HasValue && result.ProtectionFlags.HasValue)
@@ -559,7 +561,7 @@ namespace BribeTor
 			return WithPipeTimeouts(usb, result, () =>
 			{
 				if (!SendRequest(usb, BuildPositionRequest(), result)) { return result; }
-				global::System.Diagnostics.Stopwatch timer = global::System.Diagnostics.Stopwatch.StartNew();
+				Stopwatch timer = Stopwatch.StartNew();
 				byte[] packet = new byte[64];
 				byte[] response = new byte[MaximumResponseBytes];
 				while (timer.ElapsedMilliseconds < ResponseDeadlineMs &&
@@ -568,7 +570,7 @@ namespace BribeTor
 					int read = ReadPacket(usb, packet, result);
 					if (read < 0) { return result; }
 					if (read == 0) { continue; }
-					global::System.Buffer.BlockCopy(packet, 0, response, result.ResponseByteCount - read, read);
+					Buffer.BlockCopy(packet, 0, response, result.ResponseByteCount - read, read);
 					ParsePosition(response, result.ResponseByteCount, result);
 					if (result.Success && result.OriginXMillimeters.HasValue && result.OriginYMillimeters.HasValue &&
 						result.XAxisFlags.HasValue && result.YAxisFlags.HasValue)
@@ -635,8 +637,8 @@ namespace BribeTor
 			return WithPipeTimeouts(usb, result, () =>
 			{
 				byte[] packet = new byte[64];
-				global::System.Diagnostics.Stopwatch deadline = global::System.Diagnostics.Stopwatch.StartNew();
-				global::System.Diagnostics.Stopwatch quietTimer = global::System.Diagnostics.Stopwatch.StartNew();
+				Stopwatch deadline = Stopwatch.StartNew();
+				Stopwatch quietTimer = Stopwatch.StartNew();
 				// Reads are discarded until 250 ms pass with no data. This keeps stale bytes from
 				// being parsed as the run-state reply. If the pipe is still busy after 2500 ms,
 				// the read gives up.
@@ -661,7 +663,7 @@ namespace BribeTor
 					int read = ReadPacket(usb, packet, result);
 					if (read < 0) { return result; }
 					if (read == 0) { continue; }
-					global::System.Buffer.BlockCopy(packet, 0, response, result.ResponseByteCount - read, read);
+					Buffer.BlockCopy(packet, 0, response, result.ResponseByteCount - read, read);
 					// The parse is repeated over the whole buffer, and it yields null until a
 					// complete record is present.
 					result.RawFlags = ParseRunState(response, result.ResponseByteCount);
@@ -678,7 +680,7 @@ namespace BribeTor
 			for (int i = 0; i + 7 <= length; i++)
 			{
 				// Capping the first flag byte at 15 keeps the five 7-bit groups within 32 bits.
-				if (response[i] != ReadControllerStatus || response[i + 1] != 0 || response[i + 2] > 15)
+				if (response[i] != RunStateReplyHeader || response[i + 1] != 0 || response[i + 2] > 15)
 				{ continue; }
 				uint value = 0;
 				bool valid = true;
@@ -712,8 +714,8 @@ namespace BribeTor
 	{
 		public bool Success { get { return Firmware != null; } }
 		public string Firmware { get; internal set; }
-		public global::System.Collections.Generic.Dictionary<ushort, uint> NumericValues { get; private set; }
-		internal MachineInfoResult() { NumericValues = new global::System.Collections.Generic.Dictionary<ushort, uint>(); }
+		public Dictionary<ushort, uint> NumericValues { get; private set; }
+		internal MachineInfoResult() { NumericValues = new Dictionary<ushort, uint>(); }
 	}
 
 	public sealed class StoredJob
@@ -729,8 +731,8 @@ namespace BribeTor
 		/// LimitReached, PartialResponse and error statuses all count as failures.
 		/// </summary>
 		public bool Success { get { return Status == "Received"; } }
-		public global::System.Collections.Generic.List<StoredJob> Jobs { get; private set; }
-		internal StoredJobsResult() { Jobs = new global::System.Collections.Generic.List<StoredJob>(); }
+		public List<StoredJob> Jobs { get; private set; }
+		internal StoredJobsResult() { Jobs = new List<StoredJob>(); }
 	}
 
 	internal sealed record StagedTopWisdomJob(string Name, int Index);

@@ -9,7 +9,6 @@ namespace BribeTor;
 /// </summary>
 sealed class WinUsbTopWisdomJobLink(nint usb) : ITopWisdomJobLink
 {
-    nint rx = usb;
     const byte OutPipe = 0x02;
     const uint PipeTransferTimeout = 0x03;
     const uint WriteTimeoutMs = 3000;
@@ -24,21 +23,21 @@ sealed class WinUsbTopWisdomJobLink(nint usb) : ITopWisdomJobLink
     static extern bool WinUsb_WritePipe(nint handle, byte pipe, byte[] buffer, uint size,
         out uint transferred, nint overlapped);
 
-    public MachineInfoResult ReadMachineInfo() => TopWisdomInfo.Read(rx);
-    public StoredJobsResult ReadStoredJobs() => TopWisdomInfo.ReadJobs(rx);
-    public TravelLimitsResult ReadTravelLimits() => TopWisdomInfo.ReadTravelLimits(rx);
-    public RunStateResult ReadRunState() => TopWisdomInfo.ReadRunState(rx);
+    public MachineInfoResult ReadMachineInfo() => TopWisdomInfo.Read(usb);
+    public StoredJobsResult ReadStoredJobs() => TopWisdomInfo.ReadJobs(usb);
+    public TravelLimitsResult ReadTravelLimits() => TopWisdomInfo.ReadTravelLimits(usb);
+    public RunStateResult ReadRunState() => TopWisdomInfo.ReadRunState(usb);
 
     public void Write(ReadOnlySpan<byte> bytes)
     {
         // Size in bytes of the uint the timeout policy is read into.
         uint getSize = 4;
-        if (!WinUsb_GetPipePolicy(rx, OutPipe, PipeTransferTimeout, ref getSize,
+        if (!WinUsb_GetPipePolicy(usb, OutPipe, PipeTransferTimeout, ref getSize,
             out uint oldTimeout))
             throw PipeError("Could not read the USB write policy");
 
         uint newTimeout = WriteTimeoutMs;
-        if (!WinUsb_SetPipePolicy(rx, OutPipe, PipeTransferTimeout, 4, ref newTimeout))
+        if (!WinUsb_SetPipePolicy(usb, OutPipe, PipeTransferTimeout, 4, ref newTimeout))
             throw PipeError("Could not set the USB write timeout");
 
         // Once the timeout is changed, the finally block puts the old one back even if the write
@@ -47,7 +46,7 @@ sealed class WinUsbTopWisdomJobLink(nint usb) : ITopWisdomJobLink
         {
             // The WinUSB import takes a managed array, so the span is copied.
             byte[] data = bytes.ToArray();
-            if (!WinUsb_WritePipe(rx, OutPipe, data, (uint)data.Length,
+            if (!WinUsb_WritePipe(usb, OutPipe, data, (uint)data.Length,
                 out uint transferred, nint.Zero))
                 throw PipeError("The controller USB write failed");
             // A short count is an error, so callers never see a half-sent job as success.
@@ -58,7 +57,7 @@ sealed class WinUsbTopWisdomJobLink(nint usb) : ITopWisdomJobLink
         {
             // The result is ignored, so this restore never throws or hides an exception from the
             // write.
-            WinUsb_SetPipePolicy(rx, OutPipe, PipeTransferTimeout, 4, ref oldTimeout);
+            WinUsb_SetPipePolicy(usb, OutPipe, PipeTransferTimeout, 4, ref oldTimeout);
         }
     }
 

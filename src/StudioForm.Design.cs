@@ -32,8 +32,8 @@ internal sealed partial class StudioForm : Form
     private static readonly Color Ink = Color.FromArgb(24, 33, 45);
     private static readonly Color Muted = Color.FromArgb(77, 89, 105);
     private static readonly Color Amber = Color.FromArgb(145, 82, 15);
-    private static readonly Color Blue = Color.FromArgb(8, 119, 101);
-    private static readonly Color BlueTint = Color.FromArgb(232, 245, 241);
+    private static readonly Color Teal = Color.FromArgb(8, 119, 101);
+    private static readonly Color TealTint = Color.FromArgb(232, 245, 241);
     private static readonly Color Green = Color.FromArgb(22, 122, 62);
     private static readonly Color Border = Color.FromArgb(207, 215, 225);
     private static readonly Color Pale = Color.FromArgb(242, 244, 247);
@@ -69,8 +69,7 @@ internal sealed partial class StudioForm : Form
             void Commit()
             {
                 if (syncingSelection) return;
-                bool parsed = double.TryParse(box.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double value);
-                if (!parsed || !apply(value)) SyncSelectionInspector();
+                if (!double.TryParse(box.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double value) || !apply(value)) SyncSelectionInspector();
             }
             box.Validated += (_, _) => Commit();
             box.KeyDown += (_, eventArgs) =>
@@ -132,8 +131,7 @@ internal sealed partial class StudioForm : Form
             selectionLayer.SelectedItem = owners.Length == 1
                 ? selectionLayer.Items.OfType<LayerChoice>().FirstOrDefault(choice => choice.Id == owners[0])
                 : null;
-            bool oneText = canvas.Selection is [{ Kind: DrawingKind.Text }];
-            editText.Visible = oneText;
+            editText.Visible = canvas.Selection is [{ Kind: DrawingKind.Text }];
             centerText.Visible = centerOptions.Visible = canvas.CanCenterSelectedText;
             selectionHint.Text = geometry.KeepsAspectRatio ? "Text and QR codes keep their proportions." : "";
         }

@@ -125,10 +125,10 @@ sealed partial class StudioForm : Form
     {
         if (eventArgs.Index < 0 || layers.Items[eventArgs.Index] is not DrawingLayer layer)
             return;
-        using var background = new SolidBrush(eventArgs.State.HasFlag(DrawItemState.Selected) ? BlueTint : layers.BackColor);
+        using var background = new SolidBrush(eventArgs.State.HasFlag(DrawItemState.Selected) ? TealTint : layers.BackColor);
         eventArgs.Graphics.FillRectangle(background, eventArgs.Bounds);
-        Color layerColour = ColorTranslator.FromHtml(layer.Color);
-        using var swatch = new SolidBrush(layer.Visible ? layerColour : Color.LightGray);
+        Color colour = ColorTranslator.FromHtml(layer.Color);
+        using var swatch = new SolidBrush(layer.Visible ? colour : Color.LightGray);
         // An 11×11 swatch, vertically centred. For a 24 px row, the top is Bounds.Top + 6.
         Rectangle dot = new(eventArgs.Bounds.Left + 9, eventArgs.Bounds.Top + (eventArgs.Bounds.Height - 11) / 2, 11, 11);
         eventArgs.Graphics.FillRectangle(swatch, dot);
@@ -312,9 +312,9 @@ sealed partial class StudioForm : Form
         // becomes the undo entry, and a new edit empties redo.
         if (currentSnapshot is not null)
         {
-            PushEdit(beforeEdits, currentSnapshot);
+            PushEdit(undoHistory, currentSnapshot);
         }
-        afterEdits.Clear();
+        redoHistory.Clear();
         currentSnapshot = document.Clone();
         SyncHistoryButtons();
         SetDirty(true);
@@ -359,8 +359,8 @@ sealed partial class StudioForm : Form
 
     void SyncHistoryButtons()
     {
-        undo.Enabled = !canvas.PreviewMode && beforeEdits.Count > 0;
-        redo.Enabled = !canvas.PreviewMode && afterEdits.Count > 0;
+        undo.Enabled = !canvas.PreviewMode && undoHistory.Count > 0;
+        redo.Enabled = !canvas.PreviewMode && redoHistory.Count > 0;
     }
 
     void TogglePreview()
@@ -416,9 +416,9 @@ sealed partial class StudioForm : Form
         {
             // Choosing Text opens the editor first. Cancelling it leaves the current tool
             // unchanged.
-            var editor = ShowTextEditor(new TextSettings(
+            var edited = ShowTextEditor(new TextSettings(
                 canvas.TextToPlace, canvas.TextSizeMm, canvas.TextAlignmentToPlace, canvas.TextBoxWidthMm), false);
-            if (editor is not { } text)
+            if (edited is not { } text)
                 return;
             canvas.TextToPlace = text.Content;
             canvas.TextSizeMm = text.SizeMm;
@@ -459,12 +459,12 @@ sealed partial class StudioForm : Form
         {
             if (keyData == (Keys.Control | Keys.Z))
             {
-                RestoreEdit(beforeEdits, afterEdits);
+                RestoreEdit(undoHistory, redoHistory);
                 return true;
             }
             if (keyData is (Keys.Control | Keys.Y) or (Keys.Control | Keys.Shift | Keys.Z))
             {
-                RestoreEdit(afterEdits, beforeEdits);
+                RestoreEdit(redoHistory, undoHistory);
                 return true;
             }
         }
@@ -505,7 +505,7 @@ sealed partial class StudioForm : Form
 
     void AddTool(Control rail, DrawingTool tool, string label, string shortcut)
     {
-        var button = Action(label, () => SetTool(tool), label + " (" + shortcut + ")");
+        var button = ActionButton(label, () => SetTool(tool), label + " (" + shortcut + ")");
         SizeTool(button);
         toolButtons.Add(tool, button);
         rail.Controls.Add(button);
@@ -515,8 +515,8 @@ sealed partial class StudioForm : Form
     {
         foreach (var (tool, button) in toolButtons)
         {
-            button.BackColor = canvas.Tool == tool ? BlueTint : Color.White;
-            button.ForeColor = canvas.Tool == tool ? Blue : Ink;
+            button.BackColor = canvas.Tool == tool ? TealTint : Color.White;
+            button.ForeColor = canvas.Tool == tool ? Teal : Ink;
         }
     }
 
@@ -529,7 +529,7 @@ sealed partial class StudioForm : Form
         button.Padding = new Padding(4, 0, 0, 0);
     }
 
-    Button Action(string title, Action action, string? hint = null)
+    Button ActionButton(string title, Action action, string? hint = null)
     {
         var button = ButtonFor(title);
         button.Click += (_, _) => action();

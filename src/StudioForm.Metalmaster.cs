@@ -206,10 +206,10 @@ internal sealed partial class StudioForm : Form
             await RunMetalmasterJob(MetalmasterRunKind.DryRun);
         stop.Click += (_, _) =>
         {
-            if (metalmasterTest is null) return;
+            if (metalmasterRunCancellation is null) return;
             // This only requests cancellation over USB; the run decides when to stop, and the
             // status points to the physical stop.
-            metalmasterTest.Cancel();
+            metalmasterRunCancellation.Cancel();
             stop.Enabled = false;
             jobStatus.Text = "USB stop requested. Use the physical stop for an emergency.";
         };
@@ -229,8 +229,8 @@ internal sealed partial class StudioForm : Form
             idle && metalmasterReady && !metalmasterNeedsReview && document.Items.Count > 0;
         // Stop stays enabled only while a run token exists and has not yet been cancelled, so it
         // can be pressed once per run.
-        stop.Enabled = metalmasterTest is not null &&
-            !metalmasterTest.IsCancellationRequested;
+        stop.Enabled = metalmasterRunCancellation is not null &&
+            !metalmasterRunCancellation.IsCancellationRequested;
         metalmasterRecovery!.Enabled = idle && metalmasterNeedsReview;
         // Export needs no controller, only a non-empty document and no running job.
         exportMetalmasterDxf.Enabled = !jobOperation && document.Items.Count > 0;
@@ -361,7 +361,7 @@ internal sealed partial class StudioForm : Form
         // The plan is built on a worker thread from a copy, and the design is locked while the job
         // runs.
         var snapshot = document.Clone();
-        var testRequested = false;
+        var runRequested = false;
         SetJobOperation(true);
         LockDesign(true);
         try
@@ -406,10 +406,10 @@ internal sealed partial class StudioForm : Form
                 return;
 
             using var cancellation = new CancellationTokenSource();
-            metalmasterTest = cancellation;
+            metalmasterRunCancellation = cancellation;
             // From here the program may already be on the controller, so any controller error
             // after this point locks the run controls until the interrupted job is reviewed.
-            testRequested = true;
+            runRequested = true;
             RefreshMetalmasterControls();
             jobStatus.Text = kind switch
             {
@@ -436,16 +436,16 @@ internal sealed partial class StudioForm : Form
         {
             // The source warning is added only when the run had been requested. Before that, a
             // mark rejected with InvalidDataException opens the layer settings.
-            if (testRequested) RequireMetalmasterReview();
+            if (runRequested) RequireMetalmasterReview();
             else if (kind == MetalmasterRunKind.Mark && error is InvalidDataException)
                 ShowLayerSettings();
-            jobStatus.Text = testRequested
+            jobStatus.Text = runRequested
                 ? error.Message + " Physically inhibit the source and check the controller before another run."
                 : error.Message;
             MessageBox.Show(this, jobStatus.Text, "MarkStudio by Example Works", MessageBoxButtons.OK,
                 MessageBoxIcon.Warning);
         }
-        finally { metalmasterTest = null; LockDesign(false); SetJobOperation(false); }
+        finally { metalmasterRunCancellation = null; LockDesign(false); SetJobOperation(false); }
     }
 
     private static Form BuildMetalmasterMarkReview(LaserJobPlan plan,
@@ -509,14 +509,14 @@ internal sealed partial class StudioForm : Form
                 ]) { ToolTipText = name });
         }
         root.Controls.Add(list, 0, 2);
-        var safeety = TextLabel(
+        var safety = TextLabel(
             "Confirm the focused part is secured, the interlocked enclosure is closed, extraction is running, and the physical emergency stop is within reach.",
             10F, Ink).With(label =>
         {
             label.MaximumSize = new(692, 0);
             label.Margin = new(0, 10, 0, 8);
         });
-        root.Controls.Add(safeety, 0, 3);
+        root.Controls.Add(safety, 0, 3);
         var buttons = Row();
         buttons.Anchor = AnchorStyles.Right;
         var cancel = ButtonFor("Cancel");

@@ -53,7 +53,7 @@ sealed partial class StudioForm : Form
             machineLogo.Padding = new Padding(7, 4, 7, 4);
         machineLogo.Margin = new Padding(0, 0, 8, 0);
         machineIdentity.Controls.Add(machineLogo);
-        var switchMachine = Action("Switch machine ▾", SwitchMachine,
+        var switchMachine = ActionButton("Switch machine ▾", SwitchMachine,
                                    "Choose the Rendalin or Metalmaster workspace");
         switchMachine.AccessibleName = (metalmaster ? "Metalmaster" : "Rendalin")
                                        + " profile, switch machine";
@@ -77,9 +77,9 @@ sealed partial class StudioForm : Form
         bar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         bar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         bar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        fileTools.Controls.Add(Action("New", NewProject, "New project (Ctrl+N)"));
-        fileTools.Controls.Add(Action("Open…", OpenProject, "Open project (Ctrl+O)"));
-        fileTools.Controls.Add(Action("Save", () => SaveProject(), "Save project (Ctrl+S)"));
+        fileTools.Controls.Add(ActionButton("New", NewProject, "New project (Ctrl+N)"));
+        fileTools.Controls.Add(ActionButton("Open…", OpenProject, "Open project (Ctrl+O)"));
+        fileTools.Controls.Add(ActionButton("Save", () => SaveProject(), "Save project (Ctrl+S)"));
         var svg = ButtonFor("SVG files ▾", false);
         svg.AccessibleName = "Import or export SVG";
         var svgMenu = new ContextMenuStrip();
@@ -129,13 +129,13 @@ sealed partial class StudioForm : Form
         AddTool(rail, DrawingTool.Line, "Line", "\\");
         rail.Controls.Add(BuildDesignTools());
         AddTool(rail, DrawingTool.Hand, "Pan", "H");
-        var fit = Action("Fit to view", () => canvas.FitWorkspace(),
+        var fit = ActionButton("Fit to view", () => canvas.FitWorkspace(),
                          "Fit the workspace to the window");
         SizeTool(fit);
         rail.Controls.Add(fit);
         // Undo and redo share RestoreEdit and differ only in the order of the two stacks.
-        undo.Click += (_, _) => RestoreEdit(beforeEdits, afterEdits);
-        redo.Click += (_, _) => RestoreEdit(afterEdits, beforeEdits);
+        undo.Click += (_, _) => RestoreEdit(undoHistory, redoHistory);
+        redo.Click += (_, _) => RestoreEdit(redoHistory, undoHistory);
         SizeTool(undo);
         SizeTool(redo);
         tooltip.SetToolTip(undo, "Undo (Ctrl+Z)");
@@ -351,10 +351,10 @@ sealed partial class StudioForm : Form
         var lines = new List<string>();
         if (configuration.EquipmentFlags is uint flags)
         {
-            const uint zoomAndUpdFlags = 0x70;
+            const uint autofocusEquipmentMask = 0x70;
             // Every bit in the mask must be set, not just one of them. For example, flags 0x30
             // report "unset", while 0x70 or 0xF0 report "set".
-            lines.Add((flags & zoomAndUpdFlags) == zoomAndUpdFlags
+            lines.Add((flags & autofocusEquipmentMask) == autofocusEquipmentMask
                 ? "Equipment mode is set for autofocus."
                 : "Equipment mode is unset for autofocus.");
         }

@@ -15,7 +15,7 @@ namespace BribeTor;
 
 internal sealed partial class StudioForm : Form
 {
-    private const int DeviceArrival = 0x8000, DeviceRemoveComplete = 0x8004, DeviceConfigChanged = 0x0007;
+    private const int DeviceArrival = 0x8000, DeviceRemoveComplete = 0x8004, DeviceNodesChanged = 0x0007;
     internal StudioMachine? NextMachine { get; private set; }
 
     public StudioForm() : this(StudioMachine.Rendalin)
@@ -61,9 +61,9 @@ internal sealed partial class StudioForm : Form
 
     protected override void WndProc(ref Message message)
     {
-        // Only arrival, removal and configuration changes mark a refresh. The check itself waits
+        // Only arrival, removal and device-node changes mark a refresh. The check itself waits
         // for the next timer tick rather than running inside message handling.
-        if (message.Msg == DeviceChangeMessage && message.WParam.ToInt64() is DeviceArrival or DeviceRemoveComplete or DeviceConfigChanged)
+        if (message.Msg == DeviceChangeMessage && message.WParam.ToInt64() is DeviceArrival or DeviceRemoveComplete or DeviceNodesChanged)
             readinessRefreshPending = true;
         // Every message, device ones included, still goes to the default handler.
         base.WndProc(ref message);

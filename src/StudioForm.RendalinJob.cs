@@ -10,12 +10,12 @@ namespace BribeTor;
 
 sealed partial class StudioForm : Form {
     static Button ButtonFor(string title, bool primary = false) {
-        var b = new Button { Text = title, AutoSize = true, MinimumSize = new(61, 32), Padding = new(4, 0, 4, 0), Margin = new(0, 2, 6, 2), BackColor = primary ? Blue : Color.White, ForeColor = primary ? Color.White : Ink, UseVisualStyleBackColor = false, FlatStyle = FlatStyle.Flat };
-        b.FlatAppearance.BorderColor = primary ? Blue : Border;
+        var b = new Button { Text = title, AutoSize = true, MinimumSize = new(61, 32), Padding = new(4, 0, 4, 0), Margin = new(0, 2, 6, 2), BackColor = primary ? Teal : Color.White, ForeColor = primary ? Color.White : Ink, UseVisualStyleBackColor = false, FlatStyle = FlatStyle.Flat };
+        b.FlatAppearance.BorderColor = primary ? Teal : Border;
         b.FlatAppearance.MouseOverBackColor = primary ? Color.FromArgb(7, 99, 84) : Pale;
         // Flat buttons with custom colours do not restyle themselves when disabled, so primary
         // buttons swap to the pale palette here.
-        if (primary) b.EnabledChanged += (_, _) => { b.BackColor = b.Enabled ? Blue : Pale; b.ForeColor = b.Enabled ? Color.White : Muted; b.FlatAppearance.BorderColor = b.Enabled ? Blue : Border; };
+        if (primary) b.EnabledChanged += (_, _) => { b.BackColor = b.Enabled ? Teal : Pale; b.ForeColor = b.Enabled ? Color.White : Muted; b.FlatAppearance.BorderColor = b.Enabled ? Teal : Border; };
         return b;
     }
 
@@ -195,9 +195,9 @@ sealed partial class StudioForm : Form {
         panel.Controls.Add(Section(title), 0, 0);
         var bounds = TextLabel($"Canvas bounds X {plan.Bounds.Left:0.##}–{plan.Bounds.Right:0.##}, Y {plan.Bounds.Top:0.##}–{plan.Bounds.Bottom:0.##} mm.", 10, Ink);
         panel.Controls.Add(bounds, 0, 1);
-        var machine = TextLabel($"Absolute TL-A1 coordinates X {absolute.Left:0.##}–{absolute.Right:0.##}, Y {absolute.Top:0.##}–{absolute.Bottom:0.##} mm.", 9, Muted);
-        machine.Margin = new(0, 5, 0, 8);
-        panel.Controls.Add(machine, 0, 2);
+        var absoluteBounds = TextLabel($"Absolute TL-A1 coordinates X {absolute.Left:0.##}–{absolute.Right:0.##}, Y {absolute.Top:0.##}–{absolute.Bottom:0.##} mm.", 9, Muted);
+        absoluteBounds.Margin = new(0, 5, 0, 8);
+        panel.Controls.Add(absoluteBounds, 0, 2);
 
         var list = new ListView {
             View = View.Details,

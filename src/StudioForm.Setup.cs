@@ -105,8 +105,8 @@ internal sealed partial class StudioForm : Form
     private void BuildLayerInspector(FlowLayoutPanel layerList, FlowLayoutPanel settings)
     {
         FlowLayoutPanel layerButtons = Row();
-        layerButtons.Controls.Add(Action("Add layer", AddLayer));
-        layerButtons.Controls.Add(Action("Remove", RemoveLayer));
+        layerButtons.Controls.Add(ActionButton("Add layer", AddLayer));
+        layerButtons.Controls.Add(ActionButton("Remove", RemoveLayer));
 
         layers.Width = InspectorContentWidth;
         layers.IntegralHeight = false;
@@ -240,10 +240,10 @@ internal sealed partial class StudioForm : Form
 
         FlowLayoutPanel diagnosticsRow = Row();
         diagnosticsRow.Controls.Add(readPosition);
-        diagnosticsRow.Controls.Add(Action("USB details", delegate
+        diagnosticsRow.Controls.Add(ActionButton("USB details", delegate
         {
-            using MainForm manual = new();
-            manual.ShowDialog(this);
+            using MainForm usbDetails = new();
+            usbDetails.ShowDialog(this);
         }));
         headPosition.MaximumSize = new Size(InspectorContentWidth, 0);
         controllerTools.Controls.AddRange([readRow, diagnosticsRow, firmwareLabel,
@@ -361,8 +361,8 @@ internal sealed partial class StudioForm : Form
         RefreshLayers(document.Layers[0].Id);
         // Undo and redo are reset for the new document. The clone below becomes the baseline for
         // the next edit.
-        beforeEdits.Clear();
-        afterEdits.Clear();
+        undoHistory.Clear();
+        redoHistory.Clear();
         currentSnapshot = document.Clone();
         SyncHistoryButtons();
         UpdateCanvasStatus();

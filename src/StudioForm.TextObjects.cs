@@ -46,7 +46,7 @@ internal sealed partial class StudioForm : Form
         }
 
         using var body = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(16) };
-        var state = new TableLayoutPanel
+        var fields = new TableLayoutPanel
         {
             AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
@@ -161,23 +161,23 @@ internal sealed partial class StudioForm : Form
 
         choices.SelectedIndexChanged += (_, _) => RefreshPreview();
 
-        state.Controls.Add(csv == null
+        fields.Controls.Add(csv == null
             ? new Label { Text = "Text source", Font = new Font("Segoe UI semibold", 8.5F), AutoSize = true }
             : new Label { Text = $"CSV source · {csv.Rows.Count} row(s) · column", Font = new Font("Segoe UI semibold", 8.5F), AutoSize = true });
-        state.Controls.Add(csv == null ? choices : columns!);
-        if (header != null) state.Controls.Add(header);
-        state.Controls.Add(preview);
-        state.Controls.Add(new Label { Text = "Object height mm", AutoSize = true });
-        state.Controls.Add(size);
-        state.Controls.Add(new Label { Text = "Minimum object width mm (0 = content width)", AutoSize = true });
-        state.Controls.Add(width);
-        state.Controls.Add(new Label { Text = "Margin mm", AutoSize = true });
-        state.Controls.Add(margin);
-        state.Controls.Add(new Label { Text = "Gap mm", AutoSize = true });
-        state.Controls.Add(gap);
-        state.Controls.Add(new Label { Text = "Alignment", AutoSize = true });
-        state.Controls.Add(alignment);
-        body.Controls.Add(state);
+        fields.Controls.Add(csv == null ? choices : columns!);
+        if (header != null) fields.Controls.Add(header);
+        fields.Controls.Add(preview);
+        fields.Controls.Add(new Label { Text = "Object height mm", AutoSize = true });
+        fields.Controls.Add(size);
+        fields.Controls.Add(new Label { Text = "Minimum object width mm (0 = content width)", AutoSize = true });
+        fields.Controls.Add(width);
+        fields.Controls.Add(new Label { Text = "Margin mm", AutoSize = true });
+        fields.Controls.Add(margin);
+        fields.Controls.Add(new Label { Text = "Gap mm", AutoSize = true });
+        fields.Controls.Add(gap);
+        fields.Controls.Add(new Label { Text = "Alignment", AutoSize = true });
+        fields.Controls.Add(alignment);
+        body.Controls.Add(fields);
 
         using var dialog = new Form
         {

@@ -63,8 +63,8 @@ internal sealed partial class StudioForm : Form
     private readonly Button redo = ButtonFor("Redo");
     private readonly Dictionary<DrawingTool, Button> toolButtons = [];
     private readonly ToolTip tooltip = new();
-    private readonly List<DrawingDocument> beforeEdits = [];
-    private readonly List<DrawingDocument> afterEdits = [];
+    private readonly List<DrawingDocument> undoHistory = [];
+    private readonly List<DrawingDocument> redoHistory = [];
     private DrawingDocument document = new();
     private DrawingDocument currentSnapshot;
     private string projectPath;
@@ -101,7 +101,7 @@ internal sealed partial class StudioForm : Form
     private readonly Label metalmasterFirmware = TextLabel("", 9, Muted);
     private bool metalmasterReady;
     private bool metalmasterNeedsReview;
-    private CancellationTokenSource metalmasterTest;
+    private CancellationTokenSource metalmasterRunCancellation;
     private PlateListOptions lastPlateOptions;
     private string lastPlateInput;
     private int lastPlateSheetIndex;
@@ -183,8 +183,7 @@ internal sealed partial class StudioForm : Form
             ArtworkReferenceMode mode = reference.SelectedIndex == 1
                 ? ArtworkReferenceMode.Workspace
                 : canvas.Selection.Count >= 3 ? ArtworkReferenceMode.FirstObject : ArtworkReferenceMode.Selection;
-            bool canSelect = mode == ArtworkReferenceMode.Selection;
-            BatchMessage(status, canSelect
+            BatchMessage(status, mode == ArtworkReferenceMode.Selection
                 ? "Keeps selected artwork from moving past the nearest bed edge."
                 : mode == ArtworkReferenceMode.FirstObject
                     ? "Artwork can move beyond the bed to line up with the first object."
@@ -343,7 +342,7 @@ internal sealed partial class StudioForm : Form
             }
         };
 
-        void Refresh()
+        void RefreshQrPreview()
         {
             // CRLF and lone CR both become LF, so the payload does not depend on how the text box
             // stores line breaks. Only leading and trailing newlines are trimmed; spaces are kept.
@@ -372,8 +371,8 @@ internal sealed partial class StudioForm : Form
             preview.Invalidate();
         }
 
-        contentBox.TextChanged += (_, _) => Refresh();
-        size.ValueChanged += (_, _) => Refresh();
+        contentBox.TextChanged += (_, _) => RefreshQrPreview();
+        size.ValueChanged += (_, _) => RefreshQrPreview();
         add.Click += async (_, _) =>
         {
             try
@@ -395,7 +394,7 @@ internal sealed partial class StudioForm : Form
                 BatchMessage(status, exception.Message, true);
             }
         };
-        Refresh();
+        RefreshQrPreview();
 
         if (dialog.ShowDialog(this) == DialogResult.OK)
         {
@@ -484,10 +483,10 @@ internal sealed partial class StudioForm : Form
                 ? new RowStyle(SizeType.Percent, 100)
                 : new RowStyle(SizeType.AutoSize));
         }
-        Label source_ = Section(Path.GetFileName(path));
+        Label fileLabel = Section(Path.GetFileName(path));
         // Long file names wrap at 485 px instead of widening the dialog.
-        source_.MaximumSize = new Size(485, 0);
-        content.Controls.Add(source_, 0, 0);
+        fileLabel.MaximumSize = new Size(485, 0);
+        content.Controls.Add(fileLabel, 0, 0);
         ComboBox choices = Choice("Text import format", "One paragraph", "One object per line");
         ComboBox columns = Choice("CSV text column");
         CheckBox header = new() { Text = "First row contains column names", AutoSize = true, Checked = true };

@@ -102,14 +102,14 @@ internal static class DrawingAutoLayout
                 {
                     // This is a translation, not a position: subtracting the box's own corner
                     // moves its top left to (candidateX, y).
-                    var target = new DrawingPoint(candidateX - group.Left, y - group.Top);
-                    if (!double.IsFinite(target.X) || !double.IsFinite(target.Y))
+                    var translation = new DrawingPoint(candidateX - group.Left, y - group.Top);
+                    if (!double.IsFinite(translation.X) || !double.IsFinite(translation.Y))
                     {
                         throw new InvalidDataException(
                             $"Artwork group {index + 1} is too far from the work " +
                             "area to move.");
                     }
-                    result[index] = target;
+                    result[index] = translation;
                     x = Advance(candidateX, width, gapMm);
                     rowHeight = Math.Max(rowHeight, height);
                     hasArtwork = true;

@@ -63,7 +63,7 @@ internal sealed record LaserJobPlan(
                 // Remembers where this item's strokes begin, so only its last stroke is marked as
                 // the end of the object.
                 int firstStrokeIndex = strokes.Count;
-                var shapesForLayer = new List<IReadOnlyList<DrawingPoint>>();
+                var itemContours = new List<IReadOnlyList<DrawingPoint>>();
                 var geometry = item.Kind == DrawingKind.QrCode
                     ? engravingShapes == null
                         ? throw new InvalidDataException("Move the QR code to an Engrave layer.")
@@ -101,9 +101,9 @@ internal sealed record LaserJobPlan(
                     if (engravingShapes == null)
                         strokes.Add(new LaserStroke(points) { EndsObject = false });
                     else if (points.Count >= 3)
-                        shapesForLayer.Add(points);
+                        itemContours.Add(points);
                 }
-                if (shapesForLayer.Count > 0) engravingShapes!.Add(shapesForLayer);
+                if (itemContours.Count > 0) engravingShapes!.Add(itemContours);
                 if (strokes.Count > firstStrokeIndex)
                     strokes[^1] = strokes[^1] with { EndsObject = true };
             }

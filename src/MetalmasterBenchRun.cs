@@ -79,10 +79,10 @@ internal static class MetalmasterBenchRun
                     case MetalmasterJobBlockKind.Geometry:
                         if (program.IsRedLight)
                         {
-                            Stopwatch timeLimit = Stopwatch.StartNew();
+                            Stopwatch frameTimer = Stopwatch.StartNew();
                             do
                                 Send(block, null, null, null, null);
-                            while (timeLimit.Elapsed < FrameTime);
+                            while (frameTimer.Elapsed < FrameTime);
                         }
                         else
                         {

@@ -102,11 +102,7 @@ internal static class MetalmasterHatch
                 return new DrawingPoint(Math.Clamp(point.X, 0, fieldWidthMm), Math.Clamp(point.Y, 0, fieldHeightMm));
             }
 
-            var projectedShapes = shapes.Select(shape => shape.Select(contourData =>
-            {
-                var contour = contourData;
-                return contour.Select(Project).ToArray();
-            }).ToArray()).ToArray();
+            var projectedShapes = shapes.Select(shape => shape.Select(contour => contour.Select(Project).ToArray()).ToArray()).ToArray();
 
             var scanSpacingMm = spacingMm;
             double firstYMm = 0;
@@ -138,11 +134,11 @@ internal static class MetalmasterHatch
 
             rows = LaserRasterGeometry.FillAtSpacing(projectedShapes, scanSpacingMm, firstYMm);
 
-            for (var rowIndexAfterValidation = 0; rowIndexAfterValidation < rows.Count; rowIndexAfterValidation++)
+            for (var rowIndex = 0; rowIndex < rows.Count; rowIndex++)
             {
-                var row = rows[rowIndexAfterValidation];
+                var row = rows[rowIndex];
                 // Odd rows reverse both span order and endpoints, so the beam zigzags.
-                var reverse = bidirectional && rowIndexAfterValidation % 2 == 1;
+                var reverse = bidirectional && rowIndex % 2 == 1;
                 for (var spanIndex = 0; spanIndex < row.Spans.Count; spanIndex++)
                 {
                     var projectedSpan = row.Spans[reverse ? row.Spans.Count - 1 - spanIndex : spanIndex];

@@ -16,9 +16,8 @@ internal sealed record MetalmasterJobBlock(
     {
         get
         {
-            var bytes = Bytes.Span;
             return BinaryPrimitives.ReadUInt16BigEndian(
-                bytes[^12..]);
+                Bytes.Span[^12..]);
         }
     }
 

@@ -269,7 +269,7 @@ internal sealed class MetalmasterJobProgram
             // from laser, including skipped sub-steps.
             var laser = start;
             var laserMapped = mappedStart;
-            var needsLaserApproach = false;
+            var approachWritten = false;
 
             // For marking, a sub-step is at most 2 mm and at most 65.5 ms of travel (0.06 s when
             // framing). For example, 10 mm/s gives 0.655 mm and 1000 mm/s gives 2 mm. Speed is
@@ -303,7 +303,7 @@ internal sealed class MetalmasterJobProgram
                     // single count writes nothing and leaves _previousPoint unchanged.
                     if (destinationX != currentX || destinationY != currentY)
                     {
-                        if (!needsLaserApproach)
+                        if (!approachWritten)
                         {
                             // If a non-empty block cannot hold the jump plus every sub-step of the
                             // stroke, it is written out first. This way a stroke that fits in one
@@ -321,7 +321,7 @@ internal sealed class MetalmasterJobProgram
                                         useStockTiming: !_redLight)
                                     : FullFieldJumpDuration,
                                 mappedStart.X, mappedStart.Y, JumpDelay);
-                            needsLaserApproach = true;
+                            approachWritten = true;
                         }
                         else if (_block.RecordCount >= MaximumMotionRecords)
                         {
@@ -329,13 +329,13 @@ internal sealed class MetalmasterJobProgram
                             // to the position reached at the end of the previous block.
                             _block.SetFinalMoveDelay(0x00b9);
                             FlushIntermediate();
-                            _block.AddMove(0x0241, 1, laserMapped.Item1, laserMapped.Item2, JumpDelay);
+                            _block.AddMove(0x0241, 1, laserMapped.X, laserMapped.Y, JumpDelay);
                         }
 
                         // Mark moves are written with delay 0. Vertex and stroke-end delays are
                         // patched in afterwards by SetFinalMoveDelay.
                         _block.AddMove(0x0243, Duration(Distance(laser, point), speedMmPerSecond,
-                            useStockTiming: !_redLight), mapped.Item1, mapped.Item2, 0);
+                            useStockTiming: !_redLight), mapped.X, mapped.Y, 0);
                         motionAddedToPoint = true;
                         laser = point;
                         laserMapped = mapped;
@@ -352,7 +352,7 @@ internal sealed class MetalmasterJobProgram
             }
             // The stroke's last move gets 0x00b9, and its end becomes the origin for timing the
             // next approach jump.
-            if (needsLaserApproach)
+            if (approachWritten)
             {
                 _block.SetFinalMoveDelay(0x00b9);
                 objectHasMotion = true;

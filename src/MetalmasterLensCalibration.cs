@@ -110,12 +110,12 @@ internal sealed class MetalmasterLensCalibration
         {
             throw new InvalidDataException("The Metalmaster laser and input/output profile differs from the captured MM100 setup.");
         }
-        var speed = (Number("LEN_MINSPEED"), Number("LEN_MAXSPEED"));
+        (double Minimum, double Maximum) speed = (Number("LEN_MINSPEED"), Number("LEN_MAXSPEED"));
         // Frequency limits are read in Hz and kept in kHz, so 20000 becomes 20. The 510 kHz cap
         // keeps half the frequency within one byte in the pen record.
-        var frequencyKhz = (Number("OPC_MINPWMFREQ") / 1000, Number("OPC_MAXPWMFREQ") / 1000);
-        if (speed.Item1 < 1 || speed.Item2 > 10000 || speed.Item1 > speed.Item2 ||
-            frequencyKhz.Item1 < 2 || frequencyKhz.Item2 > 510 || frequencyKhz.Item1 > frequencyKhz.Item2)
+        (double Minimum, double Maximum) frequencyKhz = (Number("OPC_MINPWMFREQ") / 1000, Number("OPC_MAXPWMFREQ") / 1000);
+        if (speed.Minimum < 1 || speed.Maximum > 10000 || speed.Minimum > speed.Maximum ||
+            frequencyKhz.Minimum < 2 || frequencyKhz.Maximum > 510 || frequencyKhz.Minimum > frequencyKhz.Maximum)
         {
             throw new InvalidDataException("The Metalmaster profile has invalid speed or fibre frequency limits.");
         }

@@ -22,10 +22,10 @@ internal static class PlateListGenerator
         for (int i = 0; i < rows.Length; i++)
             if (!string.IsNullOrWhiteSpace(rows[i])) captions.Add(LayoutText(rows[i], i + 1, options, outline));
         if (captions.Count == 0) throw new InvalidDataException("Enter at least one line of plate text.");
-        int rows2 = Capacity(options.SheetHeight, options.PlateHeight, options.Gap),
+        int plateRows = Capacity(options.SheetHeight, options.PlateHeight, options.Gap),
             columns = Capacity(options.SheetWidth, options.PlateWidth, options.Gap),
-            capacity = (int)Math.Min(int.MaxValue, (long)rows2 * columns);
-        return new PlateListPlan(options, rows2, capacity, captions, outline, holes);
+            capacity = (int)Math.Min(int.MaxValue, (long)plateRows * columns);
+        return new PlateListPlan(options, plateRows, capacity, captions, outline, holes);
     }
 
     /// <summary>
@@ -250,10 +250,10 @@ internal static class PlateSheetExport
             {
                 // Clearing the entry stops the finally block from deleting the moved file.
                 try { File.Move(temporaries[index], destinations[index], true); temporaries[index] = null!; }
-                catch (Exception move) when (move is IOException or UnauthorizedAccessException)
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException)
                 {
                     string failed = Path.GetFileName(destinations[index]);
-                    throw new IOException($"Saved {index} of {destinations.Length} SVG sheets. Could not save '{failed}': {move.Message}", move);
+                    throw new IOException($"Saved {index} of {destinations.Length} SVG sheets. Could not save '{failed}': {error.Message}", error);
                 }
             }
         }

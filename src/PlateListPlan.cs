@@ -53,15 +53,15 @@ internal sealed class PlateListPlan
         // The unsigned cast also rejects negative indexes.
         if ((uint)zeroBasedIndex >= (uint)this.SheetCount) throw new ArgumentOutOfRangeException(nameof(zeroBasedIndex));
         var engrave = new DrawingLayer { Name = "Engrave text", Color = "#252525", Mode = LayerMode.Engrave };
-        var cut = new DrawingLayer { Name = "Cut holes", Color = "#C1406C", Mode = LayerMode.Cut };
+        var holeLayer = new DrawingLayer { Name = "Cut holes", Color = "#C1406C", Mode = LayerMode.Cut };
         var outlineLayer = new DrawingLayer { Name = "Cut outlines", Color = "#C26622", Mode = LayerMode.Cut };
         var document = new DrawingDocument { Layers = [engrave] };
-        if (this.holes.Length > 0) document.Layers.Add(cut);
+        if (this.holes.Length > 0) document.Layers.Add(holeLayer);
         document.Layers.Add(outlineLayer);
         var start = zeroBasedIndex * this.PlatesPerSheet;
         // The last sheet holds only the remaining plates.
         var count = Math.Min(this.PlatesPerSheet, this.PlateCount - start);
-        const double margin = 5;
+        const double margin = PlateListGenerator.SheetMargin;
         for (var offset = 0; offset < count; offset++)
         {
             // Plates fill a column top to bottom (offset % rows) before moving right (offset /
@@ -94,7 +94,7 @@ internal sealed class PlateListPlan
                 var radius = this.Options.HoleDiameter / 2;
                 document.Items.Add(new DrawingItem
                 {
-                    LayerId = cut.Id,
+                    LayerId = holeLayer.Id,
                     Kind = DrawingKind.Ellipse,
                     X = x + point.X - radius,
                     Y = y + point.Y - radius,
